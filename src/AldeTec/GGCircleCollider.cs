@@ -1,0 +1,37 @@
+    using AldeTec.Collision;
+    using GGUtil;
+    using GGUtil.Math;
+    using UnityEngine;
+
+namespace AldeTec.Unity
+{
+    public class GGCircleCollider : GGColliderBase
+    {
+        public float radius = 0.5f;
+        private spinor rotation = spinor.identity;
+        
+        public bool isTrigger;
+
+        public override bool forCollision => !isTrigger;
+
+        public override ColliderData GetColliderData()
+        {
+            var s = radius * 2f;
+            
+            return new ColliderData(ColliderType.CircleCollider, (byte)gameObject.layer, s, rotation);
+        }
+
+        internal override void SetColliderData(ColliderData colliderData, bool isTrigger)
+        {
+            gameObject.layer = colliderData.layer;
+            this.isTrigger = isTrigger;
+
+            float x = colliderData.size.x / 2f;
+            if (!GGUtil.Math.MathUtil.Approximate(x, radius))
+            {
+                radius = x;
+            }
+            rotation = colliderData.rotation;
+        }
+    }
+}

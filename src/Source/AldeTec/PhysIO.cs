@@ -1,0 +1,7 @@
+namespace AldeTec.Unity
+{
+	public interface IGGRigidbodyMassOverrideComponent
+	{
+		float GetInvMass();
+	}
+}

@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using AldeTec.Unity;
+using GGUtil;
+using UnityEngine;
+
+namespace AldeTec
+{
+    public class GGPhysicsManager : MonoBehaviour
+    {
+        public PhysicsSettings settings = PhysicsSettings.DEFAULT;
+        private List<GGRigidBody> _rigidBodies = new List<GGRigidBody>();
+
+        private PhysicsWorld _world;
+        
+        private void Awake()
+        {
+            _world = new PhysicsWorld("Example Physics", settings);
+            GGPhysics.SetWorld(_world);
+            
+            _rigidBodies = FindObjectsOfType<GGRigidBody>().ToList();
+            foreach (var gg in _rigidBodies)
+            {
+                Vector2 world = _world.presentationMatrix.inverse.MultiplyPoint3x4(gg.transform.position);
+                var entity = gg.CreatePhysicsEntity(_world, world);
+                gg.AssociateWithPhysics(_world, entity);
+            }
+        }
+
+        private void FixedUpdate()
+        {
+            _world.Update();
+            _world.CompleteAllJobs();
+            
+            // Update transforms
+            for (int i = 0; i < _rigidBodies.Count; i++)
+            {
+                var state = GGPhysics.GetEntityState(_rigidBodies[i].entity);
+                _rigidBodies[i].transform.position = state.position.AsVector2();
+            }
+        }
+
+        private void OnDestroy()
+        {
+            foreach (var rb in _rigidBodies)
+            {
+                rb.UnassociateWithPhysics();
+            }
+            _world.Dispose();
+            _world = null;
+            GGPhysics.SetWorld(null);
+        }
+
+        private void OnGGRigidBodyDynamicallyCreated(GGRigidBody rigidBody)
+        {
+            _rigidBodies.Add(rigidBody);
+        }
+        
+        private void OnGGRigidBodyDynamicallyRemoved(GGRigidBody rigidBody)
+        {
+            _rigidBodies.Remove(rigidBody);
+        }
+    }
+}
