@@ -23,7 +23,7 @@ namespace AldeTec.Unity
         {
             var s = (float2)size;
             
-            return new ColliderData(ColliderType.BoxCollider, (byte)gameObject.layer, s, rotation);
+            return new ColliderData(ColliderType.Box, (byte)gameObject.layer, s, rotation);
         }
 
         internal override void SetColliderData(ColliderData colliderData, bool isTrigger)

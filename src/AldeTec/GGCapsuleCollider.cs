@@ -16,7 +16,7 @@ namespace AldeTec.Unity
 
         public override ColliderData GetColliderData()
         {
-            return new ColliderData(ColliderType.CapsuleCollider, (byte)gameObject.layer, size, rotation);
+            return new ColliderData(ColliderType.Capsule, (byte)gameObject.layer, size, rotation);
         }
 
         internal override void SetColliderData(ColliderData colliderData, bool isTrigger)

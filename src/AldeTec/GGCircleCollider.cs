@@ -18,7 +18,7 @@ namespace AldeTec.Unity
         {
             var s = radius * 2f;
             
-            return new ColliderData(ColliderType.CircleCollider, (byte)gameObject.layer, s, rotation);
+            return new ColliderData(ColliderType.Circle, (byte)gameObject.layer, s, rotation);
         }
 
         internal override void SetColliderData(ColliderData colliderData, bool isTrigger)

@@ -19,6 +19,17 @@ namespace AldeTec.Unity
         public abstract ColliderData GetColliderData();
         internal abstract void SetColliderData(ColliderData colliderData, bool isTrigger);
 
+        private void Awake()
+        {
+            ggRigidBody = GetComponentInParent<GGRigidBody>();
+            _previousForCollision = forCollision;
+        }
+
+        private void OnValidate()
+        {
+            UpdatePhysicsFromCollider();
+        }
+
         private void UpdatePhysicsFromCollider()
         {
             if (ggRigidBody == null || ggRigidBody.disableColliderUpdates || !ggRigidBody.associatedWithPhysics || !Application.isPlaying)

@@ -205,7 +205,7 @@ namespace AldeTec
 			}
 
 			// Set collisionComp.
-			bool hasCollision = desc.collisionData.type != CollisionType.NONE;
+			bool hasCollision = desc.collisionData.type != ColliderType.None;
 			if (hasCollision != transaction.HasComponent<ColliderComp>(entity.ecsEntity))
 			{
 				if (hasCollision)

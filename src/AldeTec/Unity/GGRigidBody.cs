@@ -72,6 +72,7 @@ namespace AldeTec.Unity
 			this.entity = physicsEntity;
 			this.world = physicsWorld;
 			this.associatedWithPhysics = true;
+			AssociateBehavioursWithPhysics(physicsEntity, physicsWorld);
 		}
 
 		public void UnassociateWithPhysics()
@@ -203,7 +204,7 @@ namespace AldeTec.Unity
 			{
 				if (isKinematic)
 				{
-					world.SetKinematic(entity, GetInvMass(), drag);
+					world.SetKinematic(entity, 1f / GetInvMass(), drag);
 				}
 				else
 				{
@@ -220,7 +221,7 @@ namespace AldeTec.Unity
 
 				if (state.invMass != GetInvMass())
 				{
-					world.SetMass(entity, GetInvMass());
+					world.SetMass(entity, 1f / GetInvMass());
 				}
 
 				world.SetDrag(entity, drag);

@@ -14,6 +14,21 @@ namespace AldeTec
 	}
 
 	/// <summary>
+	/// Tag of a static body.
+	/// </summary>
+	internal struct StaticComp : IECSComponent { }
+
+	/// <summary>
+	/// Tag of a sleeping body.
+	/// </summary>
+	internal struct AsleepComp : IECSComponent { }
+
+	/// <summary>
+	/// Tag of a body frozen out of the simulation.
+	/// </summary>
+	internal struct NotSimulatingComp : IECSComponent { }
+
+	/// <summary>
 	/// The component for kinematic body data.
 	/// </summary>
 	internal struct KinematicComp : IECSComponent

@@ -40,7 +40,7 @@ namespace AldeTec
 
 	public enum ForceType : byte
 	{
-		Impulse,
+		Force,
 		VelocityChange,
 	}
 

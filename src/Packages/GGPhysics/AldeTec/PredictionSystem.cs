@@ -248,7 +248,7 @@ namespace AldeTec
                 };
                 
                 // Broad phase entities
-                CollisionUtil.BroadPhaseEntitiesCheck(entity, database, grid, collisionMap, body, col, gridEntry, true, entityCollection);
+                CollisionUtil.BroadPhaseEntitiesCheck(entity, database, grid, collisionMap, body, col, gridEntry, true, entityCollection, 0);
                 NarrowPhaseEntitiesCheck(entityCollection);
 
                 var tileMapContacts = new NativeList<TileMapContact>(Allocator.Temp);
@@ -261,7 +261,7 @@ namespace AldeTec
                 };
 
                 // Broad phase TileMap
-                CollisionUtil.BroadPhaseTileMapCheck(entity, database, collisionTileMap, collisionMap, body, col, tileMapCollection);
+                CollisionUtil.BroadPhaseTileMapCheck(entity, database, collisionTileMap, collisionMap, body, col, tileMapCollection, 0);
                 NarrowPhaseTileMapCheck(tileMapCollection, body, col);
 
                 predictedEntitiesCache.Clear();

@@ -189,6 +189,10 @@ namespace AldeTec
                                         {
                                             transaction.RemoveComponent<TriggersComp>(entity);
                                         }
+                                        else
+                                        {
+                                            transaction.SetComponent(entity, triggersComp);
+                                        }
                                     }
                                     else
                                     {
@@ -222,9 +226,8 @@ namespace AldeTec
                                 colliderComp.layer = colData.layer;
                                 colliderComp.size = colData.size;
                                 colliderComp.rotation = colData.rotation;
+                                transaction.SetComponent(entity, colliderComp);
                             }
-                            
-                            transaction.SetComponent(entity, colliderComp);
                         }
                         
                         RecalculateBounds(entity);

@@ -1303,6 +1303,31 @@ namespace AldeTec
          }
       }
 
+      public void SetIsSimulating(PhysicsEntity entity, bool isSimulating)
+      {
+         VerifyEntity(entity);
+         var ecsEntity = entity.ecsEntity;
+
+         if (_physWorld.entityManager.HasComponent<NotSimulatingComp>(ecsEntity) != isSimulating)
+         {
+            return;
+         }
+
+         if (isSimulating)
+         {
+            _physWorld.entityManager.RemoveComponent<NotSimulatingComp>(ecsEntity);
+
+            if (_physWorld.entityManager.HasComponent<AsleepComp>(ecsEntity))
+            {
+               _physWorld.entityManager.RemoveComponent<AsleepComp>(ecsEntity);
+            }
+         }
+         else
+         {
+            _physWorld.entityManager.AddComponent<NotSimulatingComp>(ecsEntity);
+         }
+      }
+
       public void SetSleepable(PhysicsEntity entity, bool isSleepable)
       {
          VerifyEntity(entity);
