@@ -694,7 +694,7 @@ namespace AldeTec {
                     return true;
                 }
 
-                float r = col.GetCircleRadius();
+                float r = col.GetCapsuleRadius();
                 if (MathUtil.DoesCirclePointOverlap(point, body.position + col.GetCapsuleLeftCircleOffset(), r)) {
                     return true;
                 }
