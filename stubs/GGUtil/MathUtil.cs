@@ -192,8 +192,8 @@ namespace GGUtil.Math
         /// Box against circle. CONVENTION: <paramref name="boxRotation"/> is the box's WORLD-TO-LOCAL rotation (the
         /// inverse of its orientation): the circle centre is taken into box space as
         /// boxRotation * (circleCenter - boxCenter). Three of the four callers pass it so (RayCastUtil.cs:892, :908,
-        /// :911 pass rotation.inverse of a box whose rotation is local-to-world); RayCastUtil.cs:791 passes
-        /// col.rotation (local-to-world) and is right only for rotations that are multiples of 90 degrees.
+        /// :911 pass rotation.inverse of a box whose rotation is local-to-world); RayCastUtil.cs:791 passed
+        /// col.rotation, which a run showed wrong for a rotated box, and now passes the inverse too.
         /// True when they overlap or touch.
         /// </summary>
         public static bool DoesBoxCircleOverlap(float2 boxCenter, float2 boxSize, spinor boxRotation, float2 circleCenter, float radius)

@@ -682,7 +682,7 @@ namespace AldeTec {
                 }
             } else if (col.type == ColliderType.Box) {
                 var localBounds = new bounds(float2.zero, col.size);
-                var localPoint = col.rotation * (point - body.position);
+                var localPoint = col.rotation.inverse * (point - body.position);
 
                 if (localBounds.Contains(localPoint)) {
                     return true;
@@ -788,7 +788,7 @@ namespace AldeTec {
                     return true;
                 }
             } else if (col.type == ColliderType.Box) {
-                if (MathUtil.DoesBoxCircleOverlap(body.position, col.size, col.rotation, position, radius)) {
+                if (MathUtil.DoesBoxCircleOverlap(body.position, col.size, col.rotation.inverse, position, radius)) {
                     return true;
                 }
             } else // Capsule 
