@@ -419,7 +419,7 @@ namespace AldeTec
             worldVersion = _physWorld.entityManager.worldVersion
          };
 
-         _flushBuffers = !cached;
+         _flushBuffers |= !cached;
 
          return buffer;
       }
@@ -439,7 +439,7 @@ namespace AldeTec
          {
             physTriggerBuffer = _triggerSystem.GetBuffer()
          };
-         _flushBuffers = !cached;
+         _flushBuffers |= !cached;
 
          return buffer;
       }
