@@ -15,8 +15,6 @@ namespace GGECS
     {
         private readonly List<(int index, T item)> _items = new List<(int, T)>();
 
-        public int Count => _items.Count;
-
         public void Add(T item, int index) => _items.Add((index, item));
 
         /// <summary>Takes every pending item out; sorted stably by index when asked, otherwise in enqueue order.</summary>

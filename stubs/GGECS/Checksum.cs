@@ -16,10 +16,6 @@ namespace GGECS.Hash
     {
         private readonly List<int> _checked = new List<int>();
 
-        public ChecksumSystem()
-        {
-        }
-
         /// <summary>Adds T to the components GetWorldChecksum / GetComponentChecksums cover (in registration order).</summary>
         public void CheckComponentData<T>() where T : struct
         {

@@ -43,8 +43,6 @@ namespace GGECS
     /// <summary>Which components may be saved (invalid = all of them).</summary>
     public struct ComponentMask
     {
-        internal bool valid;
-
         public static ComponentMask invalid => default;
     }
 

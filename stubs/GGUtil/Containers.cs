@@ -130,6 +130,8 @@ namespace GGUtil.Containers
             _ptr = (T*)NativeMemory.AllocZeroed((nuint)sizeof(T));
         }
 
+        internal bool IsCreated => _ptr != null;
+
         public T GetValue()
         {
             if (_ptr == null)
@@ -160,44 +162,25 @@ namespace GGUtil.Containers
     }
 
     /// <summary>As NativeItem, without Unity's safety checks (which the stand-in does not have anyway); adds IsCreated.</summary>
-    public unsafe struct UnsafeNativeItem<T> where T : unmanaged
+    public struct UnsafeNativeItem<T> where T : unmanaged
     {
-        private T* _ptr;
+        private NativeItem<T> _item;
 
         /// <summary>The memory is zeroed with either option (see NativeItem).</summary>
         public UnsafeNativeItem(Allocator allocator, NativeArrayOptions options)
         {
-            _ptr = (T*)NativeMemory.AllocZeroed((nuint)sizeof(T));
+            _item = new NativeItem<T>(allocator, options);
         }
 
-        public bool IsCreated => _ptr != null;
+        public bool IsCreated => _item.IsCreated;
 
-        public T GetValue()
-        {
-            if (_ptr == null)
-                throw new InvalidOperationException("The UnsafeNativeItem has not been created or has been disposed.");
-            return *_ptr;
-        }
+        public T GetValue() => _item.GetValue();
 
-        public void SetValue(T value)
-        {
-            if (_ptr == null)
-                throw new InvalidOperationException("The UnsafeNativeItem has not been created or has been disposed.");
-            *_ptr = value;
-        }
+        public void SetValue(T value) => _item.SetValue(value);
 
-        public void Dispose()
-        {
-            if (_ptr != null)
-                NativeMemory.Free(_ptr);
-            _ptr = null;
-        }
+        public void Dispose() => _item.Dispose();
 
-        public JobHandle Dispose(JobHandle dependsOn)
-        {
-            Dispose();
-            return dependsOn;
-        }
+        public JobHandle Dispose(JobHandle dependsOn) => _item.Dispose(dependsOn);
     }
 
     public static class NativeContainerExtensions

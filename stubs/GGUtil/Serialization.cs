@@ -41,6 +41,19 @@ namespace GGUtil.Serialization
         public int length;   // bytes written (writer) / bytes held (reader)
         public int capacity; // writer only
         public int position; // reader only
+
+        public static MemoryStreamData* Checked(MemoryStreamData* d, string owner) =>
+            d != null ? d : throw new InvalidOperationException($"The {owner} has not been created or has been disposed.");
+
+        public static void Free(ref MemoryStreamData* d)
+        {
+            if (d != null)
+            {
+                NativeMemory.Free(d->ptr);
+                NativeMemory.Free(d);
+            }
+            d = null;
+        }
     }
 
     /// <summary>
@@ -58,20 +71,7 @@ namespace GGUtil.Serialization
             _data->ptr = (byte*)NativeMemory.AllocZeroed((nuint)_data->capacity);
         }
 
-        private MemoryStreamData* Data
-        {
-            get
-            {
-                if (_data == null)
-                    throw new InvalidOperationException("The MemoryWriter has not been created or has been disposed.");
-                return _data;
-            }
-        }
-
-        public bool IsCreated => _data != null;
-
-        /// <summary>Number of bytes written so far.</summary>
-        public int Length => Data->length;
+        private MemoryStreamData* Data => MemoryStreamData.Checked(_data, "MemoryWriter");
 
         /// <summary>A copy of the bytes written so far.</summary>
         public byte[] ToArray()
@@ -95,15 +95,7 @@ namespace GGUtil.Serialization
             d->length += size;
         }
 
-        public void Dispose()
-        {
-            if (_data != null)
-            {
-                NativeMemory.Free(_data->ptr);
-                NativeMemory.Free(_data);
-            }
-            _data = null;
-        }
+        public void Dispose() => MemoryStreamData.Free(ref _data);
     }
 
     /// <summary>
@@ -132,23 +124,7 @@ namespace GGUtil.Serialization
             _data->length = bytes.Length;
         }
 
-        private MemoryStreamData* Data
-        {
-            get
-            {
-                if (_data == null)
-                    throw new InvalidOperationException("The MemoryReader has not been created or has been disposed.");
-                return _data;
-            }
-        }
-
-        public bool IsCreated => _data != null;
-
-        /// <summary>Total number of bytes.</summary>
-        public int Length => Data->length;
-
-        /// <summary>Bytes read (or skipped) so far.</summary>
-        public int Position => Data->position;
+        private MemoryStreamData* Data => MemoryStreamData.Checked(_data, "MemoryReader");
 
         public V ReadValue<V>() where V : unmanaged
         {
@@ -171,35 +147,24 @@ namespace GGUtil.Serialization
             return d;
         }
 
-        public void Dispose()
-        {
-            if (_data != null)
-            {
-                NativeMemory.Free(_data->ptr);
-                NativeMemory.Free(_data);
-            }
-            _data = null;
-        }
+        public void Dispose() => MemoryStreamData.Free(ref _data);
     }
 
     public static class BinarySerializationExtensions
     {
         public static void WriteList<TWriter, E>(this TWriter writer, NativeList<E> list)
-            where TWriter : IBinaryWriter where E : unmanaged
-        {
-            int length = list.Length;
-            writer.WriteValue(length);
-            for (int i = 0; i < length; i++)
-                writer.WriteValue(list[i]);
-        }
+            where TWriter : IBinaryWriter where E : unmanaged => WriteItems(writer, list.AsArray());
 
         public static void WriteList<TWriter, E>(this TWriter writer, UnsafeNativeList<E> list)
+            where TWriter : IBinaryWriter where E : unmanaged => WriteItems(writer, list.AsArray());
+
+        private static void WriteItems<TWriter, E>(TWriter writer, NativeArray<E> items)
             where TWriter : IBinaryWriter where E : unmanaged
         {
-            int length = list.Length;
+            int length = items.Length;
             writer.WriteValue(length);
             for (int i = 0; i < length; i++)
-                writer.WriteValue(list[i]);
+                writer.WriteValue(items[i]);
         }
 
         /// <summary>Replaces the contents of the (already created) list with the items read.</summary>

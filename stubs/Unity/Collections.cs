@@ -624,8 +624,6 @@ namespace Unity.Collections.LowLevel.Unsafe
 
     public static unsafe class NativeArrayUnsafeUtility
     {
-        public static void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : struct => nativeArray.m_Buffer;
-
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct => nativeArray.m_Buffer;
 
         // A non-owning alias: disposing the result does not free dataPointer.
