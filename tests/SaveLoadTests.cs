@@ -68,6 +68,30 @@ namespace GGPhysics.Tests
             Assert.Equal((a.GetFullChecksum(), a.GetMapChecksum()), (b.GetFullChecksum(), b.GetMapChecksum()));
         }
 
+        // Rollback: three touching circles pushed at a wall; saved, stepped, read back into the same world (whose
+        // contact caches then hold later contacts) and stepped again, they take exactly the same path.
+        [Fact]
+        public void Deserialize_IntoTheSameWorld_ReplaysBitEqual()
+        {
+            using var w = World();
+            var circles = new[] { new float2(0f, 0f), new float2(0.95f, 0.1f), new float2(1.9f, -0.1f) }.Select(p =>
+                w.CreateKinematicEntity(p, 2f, 0f, 0f, Shape(ColliderType.Circle, 1f), default, false)).ToArray();
+            w.CreateStaticEntity(new float2(4f, 0f), 0f, new ColliderData(ColliderType.Box, 0, new float2(1f, 3f), spinor.identity), default);
+            float2[] Run() => Enumerable.Range(0, 30).SelectMany(_ =>
+            {
+                w.AddForce(circles[0], new float2(20f, 0.3f));
+                w.Update();
+                return circles.Select(w.GetPosition);
+            }).ToArray();
+
+            using var writer = new MemoryWriter(Allocator.Persistent);
+            w.Serialize(writer);
+            var once = Run();
+            using var reader = new MemoryReader(writer);
+            w.Deserialize(reader);
+            Assert.Equal(once, Run());
+        }
+
         // ---- job 16: the save/load manager loads the saved bodies into another world as new entities ----
 
         [Fact]

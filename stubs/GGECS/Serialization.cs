@@ -158,12 +158,8 @@ namespace GGECS
             var m = world.entityManager;
             RawIO.Expect(r, MAGIC, "a serialized ECS world");
 
-            // drop what is pending, then everything
-            foreach (var system in world.systems)
-                system.InternalClearQueues();
-            for (var i = 0; i < m.slotCount; i++)
-                if (m.states[i] != EntityManager.FREE)
-                    m.FreeSlot(i);
+            // start from a cleared world: nothing pending, no entities, the systems' data cleared
+            world.Clear();
 
             m.version = r.ReadValue<uint>();
             var slotCount = r.ReadValue<int>();
