@@ -286,6 +286,21 @@ namespace GGPhysics.Tests
             Assert.Equal(distance, hit.distance, 4);
         }
 
+        // A ray ending at 5.95 reaches the bounds of a 2 x 1 box turned by 30 degrees at (6, 5) but not the box
+        // (at 6): RayCastAll returns only the circle and the box before it, as RayCast would.
+        [Fact]
+        public void RayCastAll_SkipsATurnedBoxBeyondTheDistance_ThatItsBoundsReach()
+        {
+            using var world = World();
+            var circle = world.CreateStaticEntity(new float2(2f, 5f), 0f, Shape("circle"), default);
+            var box = world.CreateStaticEntity(new float2(4f, 5f), 0f, Shape("box"), default);
+            world.CreateStaticEntity(new float2(6f, 5f), 0f, Shape("wide box", 30f), default);
+
+            var hits = Items(world.rayCaster.RayCastAll(new float2(-1f, 5f), new float2(1f, 0f), 5.95f, Allocator.Temp));
+
+            Assert.Equal(new[] { circle, box }, hits.Select(h => h.entity).OrderBy(e => e.index));
+        }
+
         // Points, small circles (radius 0.05) and small boxes (0.1 x 0.1) just inside or just outside a shape
         // centred on (0, 0). The first point is inside the box at 30 deg and outside it unrotated or turned by -30 deg;
         // the second is outside it and inside it turned by -30 deg.

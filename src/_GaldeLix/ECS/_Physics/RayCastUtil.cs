@@ -616,7 +616,7 @@ namespace AldeTec {
                 localRay.direction = invRot * ray.direction;
                 bounds localBounds = new bounds(float2.zero, col.size);
 
-                if (localBounds.IntersectRay(localRay, out float hitDistance)) {
+                if (localBounds.IntersectRay(localRay, out float hitDistance) && hitDistance <= distance) {
                     hit.entity = new PhysicsEntity(entity);
                     hit.distance = hitDistance;
                     hit.point = ray.origin + ray.direction * hitDistance;
@@ -633,7 +633,7 @@ namespace AldeTec {
                 bounds middleBox = new bounds(float2.zero, col.GetCapsuleBoxSize());
                 SeparationSide sideHit = SeparationSide.None;
 
-                if (middleBox.IntersectRay(localRay, out float hitDistance)) {
+                if (middleBox.IntersectRay(localRay, out float hitDistance) && hitDistance <= distance) {
                     sideHit = GetBoxRayNormal(localRay, hitDistance, col.rotation, col.GetCapsuleBoxSize(), out float2 normal);
                     if (sideHit == SeparationSide.Up || sideHit == SeparationSide.Down || middleBox.Contains(localRay.origin)) {
                         hit.entity = new PhysicsEntity(entity);
