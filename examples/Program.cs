@@ -20,8 +20,7 @@ public static class Program
 
     public static void Main()
     {
-        var manager = new GameObject("Physics").AddComponent<GGPhysicsManager>();
-
+        // The scene is built: as in Unity, AddComponent runs each component's Awake once.
         var ground = Body("Ground", 0f, -0.5f, isKinematic: false);
         ground.gameObject.AddComponent<GGBoxCollider>().size = new Vector2(20f, 1f);
 
@@ -41,9 +40,9 @@ public static class Program
 
         var bodies = new[] { ground, ball, crate, pill };
 
-        // The scene is loaded: Unity sends Awake to every object.
-        foreach (var transform in UnityEngine.Object.FindObjectsOfType<Transform>())
-            transform.gameObject.SendMessage("Awake");
+        // The manager comes last, so that its Awake finds the bodies and makes the world.
+        var manager = new GameObject("Physics").AddComponent<GGPhysicsManager>();
+        var world = GGPhysics.world;
 
         // A game script pushes the ball towards the crate.
         GGPhysics.SetVelocity(ball.entity, new float2(12f, 0f));
@@ -66,6 +65,6 @@ public static class Program
 
         // The scene is unloaded: Unity sends OnDestroy.
         manager.SendMessage("OnDestroy");
-        Console.WriteLine($"world disposed: {GGPhysics.world == null}");
+        Console.WriteLine($"world disposed: {!world.isValid && GGPhysics.world == null}");
     }
 }

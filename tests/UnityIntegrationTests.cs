@@ -9,21 +9,23 @@ using Xunit;
 
 namespace GGPhysics.Tests
 {
-    // Job 22: the MonoBehaviours driven as Unity drives them (SendMessage for Awake, FixedUpdate, OnValidate, OnDestroy).
+    // Job 22: the MonoBehaviours driven as Unity drives them (Awake once, in AddComponent; SendMessage for FixedUpdate,
+    // OnValidate, OnDestroy).
     // GGPhysics holds one static world, and the stand-in one static scene: tests using either share this collection.
     [Collection("GGPhysics static world")]
     public class UnityIntegrationTests : IDisposable
     {
         private readonly GGPhysicsManager _manager;
+        private readonly PhysicsWorld _world;
         private readonly GGRigidBody _ground, _ball, _crate;
         private readonly GGCircleCollider _ballCircle, _sensor;
         private readonly GGBoxCollider _crateBox;
         private bool _destroyed;
 
-        // A static ground, a ball with a circle and a trigger circle on a child, a crate with a box beside it.
+        // A static ground, a ball with a circle and a trigger circle on a child, a crate with a box beside it; the
+        // manager last, so that its Awake finds the bodies.
         public UnityIntegrationTests()
         {
-            _manager = new GameObject("Physics").AddComponent<GGPhysicsManager>();
             _ground = Body("Ground", 0f, -0.5f, false);
             _ground.gameObject.AddComponent<GGBoxCollider>().size = new Vector2(20f, 1f);
             _ball = Body("Ball", -3f, 0.5f, true);
@@ -35,9 +37,8 @@ namespace GGPhysics.Tests
             _sensor.isTrigger = true;
             _crate = Body("Crate", 0f, 0.5f, true);
             _crateBox = _crate.gameObject.AddComponent<GGBoxCollider>();
-
-            foreach (var transform in UnityEngine.Object.FindObjectsOfType<Transform>())
-                transform.gameObject.SendMessage("Awake");
+            _manager = new GameObject("Physics").AddComponent<GGPhysicsManager>();
+            _world = AldeTec.GGPhysics.world;
         }
 
         public void Dispose()
@@ -105,6 +106,7 @@ namespace GGPhysics.Tests
         [Fact]
         public void ColliderSizeEditsReachThePhysicsCollidersAndTriggers()
         {
+            // _sensor was added, then made a trigger, then associated: its first edit is a size edit, not a switch.
             _crateBox.size = new Vector2(2f, 0.5f);
             _crateBox.SendMessage("OnValidate");
             _sensor.radius = 2f;
@@ -166,6 +168,7 @@ namespace GGPhysics.Tests
 
             Assert.Null(AldeTec.GGPhysics.world);
             Assert.False(world.isValid);
+            Assert.False(_world.isValid); // the one its Awake made as it was added, too
             Assert.False(_ball.associatedWithPhysics);
             Assert.Equal(0u, _ballCircle.colliderId);
             Assert.Equal(0u, _sensor.colliderId);

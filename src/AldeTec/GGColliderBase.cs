@@ -71,6 +71,7 @@ namespace AldeTec.Unity
         internal void SetColliderId(uint colliderId)
         {
             this.colliderId = colliderId;
+            _previousForCollision = forCollision;
         }
 
         internal bool IsAssociatedWithPhysics()
