@@ -243,6 +243,32 @@ namespace GGPhysics.Tests
             Assert.Equal(0.5f, local.y, 4);
         }
 
+        // Bodies pressed on a wall of five tiles of the default map slide without friction across three seams between
+        // them at their speed (1), staying on its face: a circle, a box turned with the map and one that is not.
+        [Theory]
+        [InlineData("circle", 0f, 0.5f)]
+        [InlineData("box", -45f, 0.5f)]
+        [InlineData("box", 0f, 0.70711f)]
+        public void BodyPressedOnAWallOfTiles_SlidesAcrossTheSeams_OnItsFace(string shape, float degrees, float height)
+        {
+            var settings = PhysicsSettings.DEFAULT;
+            settings.tileMapFriction = 0f;
+            using var world = World(settings);
+            for (var x = 0; x < 5; x++) world.SetTileCollision(new int2(x, 0), 0, true);
+            var right = world.LocalToWorld(new float2(1f, 0f));
+            var body = Mover(world, world.LocalToWorld(new float2(0.6f, 1f + height)), Shape(shape, degrees));
+            world.SetVelocity(body, right);
+
+            for (var i = 0; i < 150; i++)
+            {
+                world.AddForce(body, world.LocalToWorld(new float2(0f, -1f)));
+                world.Update();
+            }
+
+            Assert.Equal(1f, math.dot(world.GetVelocity(body), right), 4);
+            Near(new float2(3.6f, 1f + height), world.WorldToLocal(world.GetPosition(body)), 0.02f);
+        }
+
         // ---- the rules: queries ----
 
         static PhysicsEntity Target(PhysicsWorld world, string shape, float degrees, bool trigger, byte layer = 0)

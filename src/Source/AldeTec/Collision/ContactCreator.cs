@@ -13,6 +13,12 @@ namespace AldeTec.Collision
 	internal static class ContactCreator
 	{
 		/// <summary>
+		/// How little a tile contact's normal may point through a covered face of the tile (a normal along one
+		/// face is not exactly square to the next).
+		/// </summary>
+		private const float COVERED_FACE_EPSILON = 1e-4f;
+
+		/// <summary>
 		/// Returns true when the colliders of the two entities overlap.
 		/// </summary>
 		public static bool CreateEntityContact(ref EntityContact contact, RigidbodyComp body1, ColliderComp col1,
@@ -40,6 +46,10 @@ namespace AldeTec.Collision
 		/// <summary>
 		/// Returns true when the collider of the entity overlaps the tile of the contact cell.
 		/// The tile is a square centred on the cell, along the map normals and shrunk by its inset.
+		/// It only pushes out through its exposed faces, those whose neighbouring cell holds no collision for the
+		/// contact's mask, so that the seams between solid tiles don't stop a body sliding along them: a normal
+		/// through a covered face is replaced by the exposed face of least penetration, a tile with no exposed
+		/// face gives no contact.
 		/// </summary>
 		public static bool CreateTileMapContact(ref TileMapContact contact, CollisionTileMap map, RigidbodyComp body,
 			ColliderComp col)
@@ -48,6 +58,36 @@ namespace AldeTec.Collision
 			var halfSize = (0.5f - map.GetTileInset(contact.cell)) * map.tileSize;
 			var overlap = GetBoxNormalSeparation(body, col, tilePos, new float2(halfSize, halfSize),
 				map.normalRight, map.normalUp, out var normal, out var separation);
+
+			var allowed = true;
+			var faceNormal = normal;
+			var faceSeparation = float.MinValue;
+			for (var i = 0; overlap && i < 4; i++)
+			{
+				var x = i == 0 ? 1 : i == 1 ? -1 : 0;
+				var y = i == 2 ? 1 : i == 3 ? -1 : 0;
+				var outward = map.normalRight * x + map.normalUp * y;
+				if (map.HasCollision(new int2(contact.cell.x + x, contact.cell.y + y), contact.collisionMask))
+				{
+					allowed &= math.dot(normal, outward) > -COVERED_FACE_EPSILON;
+				}
+				else
+				{
+					var separationFromFace = GetFaceSeparation(body, col, tilePos + outward * halfSize, outward);
+					if (separationFromFace > faceSeparation)
+					{
+						faceSeparation = separationFromFace;
+						faceNormal = -outward;
+					}
+				}
+			}
+
+			if (overlap && !allowed)
+			{
+				overlap = faceSeparation > float.MinValue;
+				normal = faceNormal;
+				separation = faceSeparation;
+			}
 
 			contact.normal = normal;
 			contact.separation = separation;
@@ -93,6 +133,21 @@ namespace AldeTec.Collision
 			GetSegment(body, col, out var start, out var end, out var radius);
 			return SeparationUtil.GetSegmentBoxNormalSeparation(start, end, radius, boxPos, boxExtents,
 				boxAxisX, boxAxisY, out normal, out separation);
+		}
+
+		/// <summary>
+		/// The signed distance of the shape of col from the plane of a face, along its outward normal.
+		/// </summary>
+		private static float GetFaceSeparation(RigidbodyComp body, ColliderComp col, float2 facePos, float2 faceNormal)
+		{
+			if (col.type == ColliderType.Box)
+			{
+				return math.dot(body.position - facePos, faceNormal) - SeparationUtil.GetBoxHalfWidth(faceNormal,
+					col.size * 0.5f, col.rotation * MathUtil.RIGHT, col.rotation * MathUtil.UP);
+			}
+
+			GetSegment(body, col, out var start, out var end, out var radius);
+			return math.min(math.dot(start - facePos, faceNormal), math.dot(end - facePos, faceNormal)) - radius;
 		}
 
 		/// <summary>

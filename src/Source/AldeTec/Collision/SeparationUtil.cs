@@ -169,7 +169,7 @@ namespace AldeTec.Collision
 			}
 		}
 
-		private static float GetBoxHalfWidth(float2 axis, float2 extents, float2 axisX, float2 axisY)
+		public static float GetBoxHalfWidth(float2 axis, float2 extents, float2 axisX, float2 axisY)
 		{
 			return math.abs(math.dot(axisX, axis)) * extents.x + math.abs(math.dot(axisY, axis)) * extents.y;
 		}
