@@ -269,6 +269,27 @@ namespace GGPhysics.Tests
             Near(new float2(3.6f, 1f + height), world.WorldToLocal(world.GetPosition(body)), 0.02f);
         }
 
+        // A box turned with the default map, pushed into the inner corner of an L of tiles (floor (0..5, 0), wall
+        // (0, 1..5)), rests against both faces: the corner tile, its faces toward the box covered, doesn't push it back.
+        [Fact]
+        public void BoxPushedIntoTheInnerCornerOfTiles_RestsAgainstBothFaces()
+        {
+            using var world = World();
+            for (var i = 0; i <= 5; i++) world.SetTileCollision(new int2(i, 0), 0, true);
+            for (var i = 1; i <= 5; i++) world.SetTileCollision(new int2(0, i), 0, true);
+            var push = world.LocalToWorld(new float2(-1f, -1f));
+            var body = Mover(world, world.LocalToWorld(new float2(2.5f, 2.5f)), Shape("box", -45f));
+            world.SetVelocity(body, push);
+
+            for (var i = 0; i < 150; i++)
+            {
+                world.AddForce(body, push);
+                world.Update();
+            }
+
+            Near(new float2(1.5f, 1.5f), world.WorldToLocal(world.GetPosition(body)), 0.01f);
+        }
+
         // ---- the rules: queries ----
 
         static PhysicsEntity Target(PhysicsWorld world, string shape, float degrees, bool trigger, byte layer = 0)

@@ -48,8 +48,8 @@ namespace AldeTec.Collision
 		/// The tile is a square centred on the cell, along the map normals and shrunk by its inset.
 		/// It only pushes out through its exposed faces, those whose neighbouring cell holds no collision for the
 		/// contact's mask, so that the seams between solid tiles don't stop a body sliding along them: a normal
-		/// through a covered face is replaced by the exposed face of least penetration, a tile with no exposed
-		/// face gives no contact.
+		/// through a covered face is replaced by the exposed face of least penetration that the body's position is
+		/// in front of, a tile with no such face gives no contact (its neighbours' faces hold the body).
 		/// </summary>
 		public static bool CreateTileMapContact(ref TileMapContact contact, CollisionTileMap map, RigidbodyComp body,
 			ColliderComp col)
@@ -73,8 +73,9 @@ namespace AldeTec.Collision
 				}
 				else
 				{
-					var separationFromFace = GetFaceSeparation(body, col, tilePos + outward * halfSize, outward);
-					if (separationFromFace > faceSeparation)
+					var facePos = tilePos + outward * halfSize;
+					var separationFromFace = GetFaceSeparation(body, col, facePos, outward);
+					if (math.dot(body.position - facePos, outward) > 0f && separationFromFace > faceSeparation)
 					{
 						faceSeparation = separationFromFace;
 						faceNormal = -outward;
