@@ -344,8 +344,45 @@ namespace GGPhysics.Tests
             w.RollbackState();
             Assert.Equal(float2.zero, w.GetPosition(e));
 
+            // what the rollback restores may be set too
+            cb = w.GetPhysicsCommandBuffer(true, false);
+            cb.EnqueueSetVelocity(e, new float2(3f, 0f), 0);
+            cb.SetMass(e, 2f, 0);
+            w.Predict();
+            Assert.Equal(3f * w.fixedDeltaTime, w.GetPosition(e).x, 5);
+            Assert.Equal(0.5f, w.GetState(e).invMass);
+            w.RollbackState();
+            Assert.Equal(1f, w.GetState(e).invMass);
+
             var sleepable = Body(w, new float2(-5f, 0f), sleepable: true);
             Assert.Throws<InvalidOperationException>(() => w.SetPredictingEntity(sleepable));
+        }
+
+        // Grid cells are 10 wide. The target sits just inside the cell right of or above (0,0), where the predicted
+        // body arrives by the prediction buffer or by its velocity; the next prediction pushes it out of the target.
+        [Fact]
+        public void Prediction_CollidesWithBodiesInTheGridCellsItMovesInto()
+        {
+            float2 Predicted(float2 start, float2 step, float2 target, float2? teleport)
+            {
+                using var w = NewWorld();
+                Static(w, target);
+                var e = Body(w, start);
+                w.SetVelocity(e, step / w.fixedDeltaTime);
+                w.SetPredictingEntity(e);
+                w.StoreState();
+                if (teleport is float2 position)
+                    w.GetPhysicsCommandBuffer(true, false).EnqueueSetPosition(e, position, 0);
+                w.Predict();
+                w.Predict();
+                return w.GetPosition(e);
+            }
+
+            // no cell left of (0,0), then none below it
+            Assert.True(Predicted(new float2(-50f, 5f), float2.zero, new float2(10.6f, 5f), new float2(9.8f, 5f)).x < 9.79f);
+            Assert.True(Predicted(new float2(5f, -50f), float2.zero, new float2(5f, 10.6f), new float2(5f, 9.8f)).y < 9.79f);
+            // the cells are those of the position after the step
+            Assert.True(Predicted(new float2(8f, 5f), new float2(1.8f, 0f), new float2(10.6f, 5f), null).x < 10f);
         }
 
         // ---- job 18: sync jobs ----

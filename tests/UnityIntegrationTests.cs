@@ -101,6 +101,11 @@ namespace GGPhysics.Tests
             Assert.Equal(new float2(0f, -0.5f), Position(_ground));
             Assert.True(Position(_ball).x > -3f, "the ball moves");
             Assert.True(Position(_crate).x > 0f, "the ball pushes the crate");
+
+            // transforms are in presentation space, as Awake read them
+            _world.presentationMatrix = new Matrix4x4 { m00 = 2f, m11 = 2f, m22 = 1f, m33 = 1f, m03 = 5f };
+            _manager.SendMessage("FixedUpdate");
+            Assert.Equal(new float2(5f, -1f), Position(_ground));
         }
 
         [Fact]

@@ -114,6 +114,11 @@ namespace GGPhysics.Tests
             var local = Phys.WorldToLocal(new bounds(new float2(2f, 0f), new float2(2f, 2f)));
             Near(new float2(0f, 0f), local.min);
             Near(new float2(2f * h, 2f * h), local.max);
+
+            // the map's rotations turn the way its helpers do
+            var map = world.GetTileMap();
+            Near(Phys.LocalToWorld(new float2(1f, 0f)) / 2f, map.localToWorldRot * new float2(1f, 0f));
+            Near(Phys.WorldToLocal(new float2(2f, 0f)), map.worldToLocalRot * new float2(1f, 0f));
         }
 
         // ---- job 6: layer rules, between two bodies and between a body and a tile ----

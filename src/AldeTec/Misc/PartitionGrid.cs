@@ -201,38 +201,32 @@ namespace AldeTec.Misc
 			
 			PartitionGridCell neighborCellData;
 			//Check left/right
-			if (TryGetGridCell(leftNeighborCell, out neighborCellData))
+			if (TryGetGridCell(leftNeighborCell, out neighborCellData) && bounds.Intersects(neighborCellData.bounds))
+			{
+				gridEntry.AddEntry(leftNeighborCell);
+				leftNeighbor = true;
+			}
+			else if (TryGetGridCell(rightNeighborCell, out neighborCellData))
 			{
 				if (bounds.Intersects(neighborCellData.bounds))
 				{
-					gridEntry.AddEntry(leftNeighborCell);
-					leftNeighbor = true;
-				}
-				else if (TryGetGridCell(rightNeighborCell, out neighborCellData))
-				{
-					if (bounds.Intersects(neighborCellData.bounds))
-					{
-						gridEntry.AddEntry(rightNeighborCell);
-						rightNeighbor = true;
-					}
+					gridEntry.AddEntry(rightNeighborCell);
+					rightNeighbor = true;
 				}
 			}
 
 			//Check top/bottom
-			if (TryGetGridCell(bottomNeighborCell, out neighborCellData))
+			if (TryGetGridCell(bottomNeighborCell, out neighborCellData) && bounds.Intersects(neighborCellData.bounds))
+			{
+				gridEntry.AddEntry(bottomNeighborCell);
+				bottomNeighbor = true;
+			}
+			else if (TryGetGridCell(topNeighborCell, out neighborCellData))
 			{
 				if (bounds.Intersects(neighborCellData.bounds))
 				{
-					gridEntry.AddEntry(bottomNeighborCell);
-					bottomNeighbor = true;
-				}
-				else if (TryGetGridCell(topNeighborCell, out neighborCellData))
-				{
-					if (bounds.Intersects(neighborCellData.bounds))
-					{
-						gridEntry.AddEntry(topNeighborCell);
-						topNeighbor = true;
-					}
+					gridEntry.AddEntry(topNeighborCell);
+					topNeighbor = true;
 				}
 			}
 			

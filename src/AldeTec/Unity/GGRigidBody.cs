@@ -576,7 +576,7 @@ namespace AldeTec.Unity
 			{
 				case ColliderType.Box:
 					var boxCollider = parent.AddComponent<GGBoxCollider>();
-					boxCollider.enabled = false;
+					boxCollider.enabled = true;
 					boxCollider.isTrigger = isTrigger;
 					newCollider = boxCollider;
 					break;
@@ -619,7 +619,7 @@ namespace AldeTec.Unity
 				var boundsCenter = (Vector2)state.bounds.center;
 				var presCenter = world.presentationMatrix.MultiplyPoint3x4(boundsCenter);
 				var boundsSize = (Vector2)state.bounds.size;
-				var presSize = world.presentationMatrix.MultiplyPoint3x4(boundsSize);
+				var presSize = world.presentationMatrix.MultiplyVector(boundsSize);
 				Gizmos.DrawWireCube(presCenter, presSize);
 			}
 		}

@@ -31,9 +31,9 @@ namespace AldeTec.Collision
 
         public float tileSize => _tileSize;
         
-        public spinor worldToLocalRot => _localToWorldRot.inverse;
+        public spinor worldToLocalRot => _localToWorldRot;
 
-        public spinor localToWorldRot => _localToWorldRot;
+        public spinor localToWorldRot => _localToWorldRot.inverse;
 
         public float2 normalUp => _normalUp;
         

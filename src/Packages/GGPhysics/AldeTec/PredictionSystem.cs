@@ -298,6 +298,7 @@ namespace AldeTec
                 entityContacts.Dispose();
                 tileMapContacts.Dispose();
                 
+                body = fromRigidBodyComp.GetComponent(entity);
                 var bounds = col.CalculateBounds(body.position);
                 if (fromTriggersComp.TryGetComponent(entity, out var triggers))
                 {

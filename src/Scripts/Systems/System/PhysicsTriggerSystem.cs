@@ -437,6 +437,18 @@ namespace AldeTec
                             kinematicComp.SetComponent(entity, kinematic, worldVersion);
                         }
                         break;
+                    case PhysicsBufferAction.SetVelocity:
+                    case PhysicsBufferAction.SetMass:
+                        if (bodyComp.HasComponent(entity))
+                        {
+                            var body = bodyComp.GetComponent(entity);
+                            if (trigger.action == PhysicsBufferAction.SetVelocity)
+                                body.velocity = trigger.vectorValue;
+                            else
+                                body.invMass = 1.0f / trigger.vectorValue.x;
+                            bodyComp.SetComponent(entity, body, worldVersion);
+                        }
+                        break;
                     default:
                         throw new System.ComponentModel.InvalidEnumArgumentException();
                 }

@@ -292,6 +292,7 @@ namespace AldeTec {
                 }
             }
 
+            maybeHitEntities.Dispose();
             return hits;
         }
         private static RayCastHit GetCircleCastHitCollider(float2 origin, float radius, float2 direction, float distance, ECSEntity entity, ColliderComp col, RigidbodyComp body) {

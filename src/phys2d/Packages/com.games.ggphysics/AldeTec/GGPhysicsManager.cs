@@ -36,7 +36,7 @@ namespace AldeTec
             for (int i = 0; i < _rigidBodies.Count; i++)
             {
                 var state = GGPhysics.GetEntityState(_rigidBodies[i].entity);
-                _rigidBodies[i].transform.position = state.position.AsVector2();
+                _rigidBodies[i].transform.position = _world.presentationMatrix.MultiplyPoint3x4(state.position.AsVector2());
             }
         }
 
