@@ -438,14 +438,18 @@ namespace AldeTec
                         }
                         break;
                     case PhysicsBufferAction.SetVelocity:
+                        if (bodyComp.HasComponent(entity))
+                        {
+                            var body = bodyComp.GetComponent(entity);
+                            body.velocity = trigger.vectorValue;
+                            bodyComp.SetComponent(entity, body, worldVersion);
+                        }
+                        break;
                     case PhysicsBufferAction.SetMass:
                         if (bodyComp.HasComponent(entity))
                         {
                             var body = bodyComp.GetComponent(entity);
-                            if (trigger.action == PhysicsBufferAction.SetVelocity)
-                                body.velocity = trigger.vectorValue;
-                            else
-                                body.invMass = 1.0f / trigger.vectorValue.x;
+                            body.invMass = 1.0f / trigger.vectorValue.x;
                             bodyComp.SetComponent(entity, body, worldVersion);
                         }
                         break;
