@@ -1,6 +1,6 @@
 // Replaces the maker's utility library GGUtil (namespace GGUtil.Math): MathUtil, the geometry helpers the engine
 // calls (grid walk for ray casts, overlap tests, ray intersections, direction constants). Written from the callers
-// in src/, chiefly src/_GaldeLix/ECS/_Physics/RayCastUtil.cs.
+// in src/, chiefly src/AldeTec/RayCastUtil.cs.
 //
 // Rotation convention: a spinor passed with a box is the box's local-to-world rotation (world = rot * local), as the
 // engine stores it in ColliderComp.rotation, EXCEPT for DoesBoxCircleOverlap (see there).
