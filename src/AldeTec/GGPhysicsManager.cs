@@ -19,11 +19,11 @@ namespace AldeTec
             GGPhysics.SetWorld(_world);
             
             _rigidBodies = FindObjectsOfType<GGRigidBody>().ToList();
-            foreach (var gg in _rigidBodies)
+            foreach (var rigidBody in _rigidBodies)
             {
-                Vector2 world = _world.presentationMatrix.inverse.MultiplyPoint3x4(gg.transform.position);
-                var entity = gg.CreatePhysicsEntity(_world, world);
-                gg.AssociateWithPhysics(_world, entity);
+                Vector2 position = _world.presentationMatrix.inverse.MultiplyPoint3x4(rigidBody.transform.position);
+                var entity = rigidBody.CreatePhysicsEntity(_world, position);
+                rigidBody.AssociateWithPhysics(_world, entity);
             }
         }
 

@@ -13,7 +13,7 @@ namespace AldeTec{
 		[ReadOnly] internal GGECS.UnsafeComponentCollection componentCollection;
 
 		//puts
-		internal TriggerCommandBuffer<PhysicsTrigger> physTrigger;
+		internal TriggerCommandBuffer<PhysicsTrigger> physTriggerBuffer;
 		internal PhysicsTileCollisionBuffer tileCollisionBuffer;
 
 		//setters
@@ -24,7 +24,7 @@ namespace AldeTec{
 				vectorValue = position
 			};
 			
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 		public float2 GetPosition(PhysicsEntity entity){
 			return componentCollection.GetComponent<RigidbodyComp>(entity.ecsEntity).position;
@@ -37,7 +37,7 @@ namespace AldeTec{
 				vectorValue = velocity
 			};
 			
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 		public float2 GetVelocity(PhysicsEntity entity){
 			return componentCollection.GetComponent<RigidbodyComp>(entity.ecsEntity).velocity;
@@ -50,7 +50,7 @@ namespace AldeTec{
 				vectorValue = new float2(mass, drag)
 			};
 			
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 		public bool IsKinematic(PhysicsEntity entity){
 			return componentCollection.HasComponent<KinematicComp>(entity.ecsEntity);
@@ -62,7 +62,7 @@ namespace AldeTec{
 				action = PhysicsBufferAction.SetStatic
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 		public bool IsStatic(PhysicsEntity entity){
 			return componentCollection.HasComponent<StaticComp>(entity.ecsEntity);
@@ -76,7 +76,7 @@ namespace AldeTec{
 				intValue = (int)forceType
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 
 		public void SetForce(PhysicsEntity entity, float2 force, int index){
@@ -86,7 +86,7 @@ namespace AldeTec{
 				vectorValue = force
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 
 		public void SetMass(PhysicsEntity entity, float mass, int index){
@@ -96,7 +96,7 @@ namespace AldeTec{
 				vectorValue = new float2(mass, 0f)
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 		public float GetMass(PhysicsEntity entity){
 			return 1f / componentCollection.GetComponent<RigidbodyComp>(entity.ecsEntity).invMass;
@@ -112,7 +112,7 @@ namespace AldeTec{
 				vectorValue = new float2(drag, 0f)
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 		public float GetDrag(PhysicsEntity entity){
 			if(componentCollection.TryGetComponent(entity.ecsEntity, out KinematicComp kinematic))
@@ -189,7 +189,7 @@ namespace AldeTec{
 				colData = data
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 
 		public void SetCollider(PhysicsEntity entity, ColliderData data, int index){
@@ -199,7 +199,7 @@ namespace AldeTec{
 				colData = data
 			};
 
-			physTrigger.EnqueueTrigger(entity.ecsEntity, trigger, index);
+			physTriggerBuffer.EnqueueTrigger(entity.ecsEntity, trigger, index);
 		}
 
 		//Tiles

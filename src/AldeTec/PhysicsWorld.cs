@@ -93,7 +93,7 @@ namespace AldeTec
       private RayCaster _rayCaster;
 
       // tilemap system
-      private PartitionGridSystem _partitonGridSystem;
+      private PartitionGridSystem _partitionGridSystem;
       private PhysicsTileCollisionSystem _tileCollisionSystem;
 
       // physics settings
@@ -201,11 +201,11 @@ namespace AldeTec
          deltaNative.Dispose();
 
          _updateSystem = _physWorld.CreateSystem<PhysicsUpdateSystem>(fixedDeltaTime, settings);
-         _partitonGridSystem = _physWorld.CreateSystem<PartitionGridSystem>(settings);
+         _partitionGridSystem = _physWorld.CreateSystem<PartitionGridSystem>(settings);
 
          _checksumSystem = _physWorld.CreateSystem<GGECS.Hash.ChecksumSystem>();
 
-         _rayCaster = new RayCaster(_physWorld, _partitonGridSystem.GetExternalData(true));
+         _rayCaster = new RayCaster(_physWorld, _partitionGridSystem.GetExternalData(true));
 
          _checksumSystem.CheckComponentData<RigidbodyComp>();
 
@@ -218,7 +218,7 @@ namespace AldeTec
          _flushGroup = _physWorld.CreateSystem<FlushGroup>();
          _flushGroup.AddSystem(_physWorld.entityCmdSystem);
          _flushGroup.AddSystem(_triggerSystem);
-         _flushGroup.AddSystem(_partitonGridSystem);
+         _flushGroup.AddSystem(_partitionGridSystem);
          _flushGroup.AddSystem(_tileCollisionSystem);
 
          _predictionSystem = _physWorld.CreateSystem<PredictionSystem>(fixedDeltaTime, _settings);
@@ -388,12 +388,12 @@ namespace AldeTec
 
          var buffer = new PhysicsCommandBuffer()
          {
-            grid = _partitonGridSystem.GetExternalData(true),
+            grid = _partitionGridSystem.GetExternalData(true),
             tileMap = _tileCollisionSystem.GetExternalData(true),
 
             componentCollection = _componentCollection,
             // systems data
-            physTrigger = _triggerSystem.GetBuffer(),
+            physTriggerBuffer = _triggerSystem.GetBuffer(),
             tileCollisionBuffer = _tileCollisionSystem.GetBuffer()
          };
 
@@ -405,7 +405,7 @@ namespace AldeTec
          if (forPrediction) _flushPredictionBuffers = true;
          else _flushBuffers = true;
 
-         _triggerSystem.UpdateBuffer(ref buffer.physTrigger);
+         _triggerSystem.UpdateBuffer(ref buffer.physTriggerBuffer);
          _tileCollisionSystem.UpdateBuffer(ref buffer.tileCollisionBuffer);
       }
 
@@ -415,7 +415,7 @@ namespace AldeTec
          {
             gridEntryHandle = _physWorld.entityManager.GetComponentFromEntity<GridEntryComp>(true),
             entityBuffer = _physWorld.entityCmdSystem.GetBuffer(),
-            updateGridBuffer = _partitonGridSystem.GetBuffer(),
+            updateGridBuffer = _partitionGridSystem.GetBuffer(),
             worldVersion = _physWorld.entityManager.worldVersion
          };
 
@@ -429,7 +429,7 @@ namespace AldeTec
          _flushBuffers = true;
 
          _physWorld.entityCmdSystem.UpdateBuffer(ref buffer.entityBuffer);
-         _partitonGridSystem.UpdateBuffer(ref buffer.updateGridBuffer);
+         _partitionGridSystem.UpdateBuffer(ref buffer.updateGridBuffer);
          buffer.worldVersion = _physWorld.entityManager.worldVersion;
       }
 
@@ -456,7 +456,7 @@ namespace AldeTec
          return new PhysicsTransaction()
          {
             transaction = _physWorld.GetTransactionNoDependency(),
-            grid = _partitonGridSystem.GetExternalData(false),
+            grid = _partitionGridSystem.GetExternalData(false),
             tileMap = _tileCollisionSystem.GetExternalData(false)
          };
       }
@@ -544,7 +544,7 @@ namespace AldeTec
          _physWorld.AddTransactionDependency(handle);
          _triggerSystem.AddDependency(handle);
          _tileCollisionSystem.AddDependency(handle);
-         _partitonGridSystem.AddDependency(handle);
+         _partitionGridSystem.AddDependency(handle);
       }
       
       public void CompletePhysicsTransactionDependencies()
@@ -741,7 +741,7 @@ namespace AldeTec
          if (_physWorld.entityManager.HasComponent<GridEntryComp>(ecsEntity))
          {
             var gridEntryComp = _physWorld.entityManager.GetComponent<GridEntryComp>(ecsEntity);
-            var grid = _partitonGridSystem.GetExternalData(false);
+            var grid = _partitionGridSystem.GetExternalData(false);
             grid.RemoveFromGrid(ecsEntity, gridEntryComp.entry);
          }
 
@@ -1036,7 +1036,7 @@ namespace AldeTec
          var rigidbody = _physWorld.entityManager.GetComponent<RigidbodyComp>(ecsEntity);
 
          // remove from grid
-         var grid = _partitonGridSystem.GetExternalData(false);
+         var grid = _partitionGridSystem.GetExternalData(false);
          if (_physWorld.entityManager.TryGetComponent<GridEntryComp>(ecsEntity, out var gridEntry))
          {
             grid.RemoveFromGrid(ecsEntity, gridEntry.entry);
@@ -1128,7 +1128,7 @@ namespace AldeTec
          _physWorld.entityManager.SetComponent(ecsEntity, rigidbody);
 
          // change position in grid
-         var grid = _partitonGridSystem.GetExternalData(false);
+         var grid = _partitionGridSystem.GetExternalData(false);
 
          if (_physWorld.entityManager.TryGetComponent<GridEntryComp>(ecsEntity, out var gridEntry))
          {
@@ -1627,7 +1627,7 @@ namespace AldeTec
       internal PartitionGrid GetPartitionGrid()
       {
          _physWorld.CompleteAllJobs();
-         return _partitonGridSystem.GetExternalData(true);
+         return _partitionGridSystem.GetExternalData(true);
       }
 
       internal CollisionTileMap GetTileMap()
@@ -1764,9 +1764,9 @@ namespace AldeTec
       private void VerifyTriggersNotFull(PhysicsEntity entity)
       {
          var ecsEntity = entity.ecsEntity;
-         if (_physWorld.entityManager.TryGetComponent<TriggersComp>(ecsEntity, out var triggerComp))
+         if (_physWorld.entityManager.TryGetComponent<TriggersComp>(ecsEntity, out var triggersComp))
          {
-            if (triggerComp.triggers.Count >= 4)
+            if (triggersComp.triggers.Count >= 4)
             {
                throw new TriggerCompFullException(entity);
             }

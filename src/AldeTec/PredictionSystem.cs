@@ -383,12 +383,12 @@ namespace AldeTec
                         accumulatedNormalImpulse = entityContact.accumulatedNormalImpulse,
                         accumulatedTangentImpulse = entityContact.accumulatedTangentImpulse
                     };
-                    var predictedCache = new PredictedEntityContact
+                    var predictedContact = new PredictedEntityContact
                     {
                         data = data,
                         other = entityContact.entity1 == entity ? entityContact.entity2 : entityContact.entity1
                     };
-                    predictedEntitiesCache.Add(predictedCache);
+                    predictedEntitiesCache.Add(predictedContact);
                 }
                 
                 contactsLen = tileMapContacts.Length;
@@ -400,12 +400,12 @@ namespace AldeTec
                         accumulatedNormalImpulse = tileContact.accumulatedNormalImpulse,
                         accumulatedTangentImpulse = tileContact.accumulatedTangentImpulse
                     };
-                    var predictedCache = new PredictedTileMapContact
+                    var predictedContact = new PredictedTileMapContact
                     {
                         data = data,
                         tile = tileContact.cell
                     };
-                    predictedTileMapCache.Add(predictedCache);
+                    predictedTileMapCache.Add(predictedContact);
                 }
             }
 

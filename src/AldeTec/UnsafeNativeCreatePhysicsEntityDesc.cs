@@ -84,7 +84,7 @@ namespace AldeTec {
             var hasTriggerDatas = triggerCount != 0;
             if (hasTriggerDatas) {
                 desc.archetypeDesc.Add<TriggersComp>();
-                var triggerComp = new TriggersComp();
+                var triggersComp = new TriggersComp();
                 for (int i = 0; i < triggerCount; ++i) {
                     var triggerId = (uint)(2 + i);
                     var triggerData = physDesc.triggerDatas[i];
@@ -94,10 +94,10 @@ namespace AldeTec {
                     trigger.layer = triggerData.layer;
                     trigger.rotation = triggerData.rotation;
                     trigger.size = triggerData.size;
-                    triggerComp.triggers.Add(trigger);
+                    triggersComp.triggers.Add(trigger);
                 }
 
-                desc.SetComponentData(triggerComp);
+                desc.SetComponentData(triggersComp);
             }
 
             if (hasCollisionData || hasTriggerDatas) {

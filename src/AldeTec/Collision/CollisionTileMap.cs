@@ -19,7 +19,7 @@ namespace AldeTec.Collision
 
         private NativeArray<TileInset> _tileInsets;
 
-        private spinor _localToWorldRot;
+        private spinor _worldToLocalRot;
 
         private float2 _normalUp;
         private float2 _normalRight;
@@ -31,9 +31,9 @@ namespace AldeTec.Collision
 
         public float tileSize => _tileSize;
         
-        public spinor worldToLocalRot => _localToWorldRot;
+        public spinor worldToLocalRot => _worldToLocalRot;
 
-        public spinor localToWorldRot => _localToWorldRot.inverse;
+        public spinor localToWorldRot => _worldToLocalRot.inverse;
 
         public float2 normalUp => _normalUp;
         
@@ -46,7 +46,7 @@ namespace AldeTec.Collision
             _tileSize = tileSize;
             _tileInsets = tileInsets;
             spinor rot = spinor.FromDegrees(rotationDegrees);
-            _localToWorldRot = rot.inverse;
+            _worldToLocalRot = rot.inverse;
             _collisionMap = new NativeHashMap<int2, int>(10000, Allocator.Persistent);
             _normalUp = rot * FloatMath.UP;
             _normalRight = rot * FloatMath.RIGHT;
@@ -184,12 +184,12 @@ namespace AldeTec.Collision
 
         public float2 WorldToLocal(float2 position)
         {
-            return _localToWorldRot * (position / _tileSize);
+            return _worldToLocalRot * (position / _tileSize);
         }
 
         public float2 LocalToWorld(float2 position)
         {
-            return _localToWorldRot.inverse * position * _tileSize;
+            return _worldToLocalRot.inverse * position * _tileSize;
         }
         
         public bounds WorldToLocal(bounds bounds)
@@ -197,10 +197,10 @@ namespace AldeTec.Collision
             bounds.center /= _tileSize;
             bounds.extents /= _tileSize;
 
-            float2 min = _localToWorldRot * bounds.min;
-            float2 tr = _localToWorldRot * new float2(bounds.min.x, bounds.max.y);
-            float2 max = _localToWorldRot * bounds.max;
-            float2 br = _localToWorldRot * new float2(bounds.max.x, bounds.min.y);
+            float2 min = _worldToLocalRot * bounds.min;
+            float2 tr = _worldToLocalRot * new float2(bounds.min.x, bounds.max.y);
+            float2 max = _worldToLocalRot * bounds.max;
+            float2 br = _worldToLocalRot * new float2(bounds.max.x, bounds.min.y);
 
             bounds local = new bounds(min, float2.zero);
             local.Encapsulate(tr);
@@ -212,7 +212,7 @@ namespace AldeTec.Collision
         
         public bounds LocalToWorld(bounds bounds)
         {
-            spinor localToWorldRot = _localToWorldRot.inverse;
+            spinor localToWorldRot = _worldToLocalRot.inverse;
             float2 min = localToWorldRot * bounds.min;
             float2 tr = localToWorldRot * new float2(bounds.min.x, bounds.max.y);
             float2 max = localToWorldRot * bounds.max;

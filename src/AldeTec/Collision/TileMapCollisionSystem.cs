@@ -59,7 +59,7 @@ namespace AldeTec.Collision
 			NativeQueue<TileMapContact> potentialContactQueue =
 				new NativeQueue<TileMapContact>(Allocator.TempJob);
 
-			BroadPhaseBuildTimeMapContactsJob broadPhaseJob;
+			BroadPhaseBuildTileMapContactsJob broadPhaseJob;
 			broadPhaseJob.map = tileMap;
 			broadPhaseJob.contacts = potentialContactQueue.AsParallelWriter();
 			broadPhaseJob.collisionMap = map;
@@ -134,7 +134,7 @@ namespace AldeTec.Collision
 		/// Runs broad phase checks to compile a list of potential collision contacts.
 		/// </summary>
 		[BurstCompile]
-		private struct BroadPhaseBuildTimeMapContactsJob : IJobForEach0<RigidbodyComp, ColliderComp>
+		private struct BroadPhaseBuildTileMapContactsJob : IJobForEach0<RigidbodyComp, ColliderComp>
 		{
 			[ReadOnly] public CollisionTileMap map;
 			public NativeQueue<TileMapContact>.ParallelWriter contacts;

@@ -77,7 +77,7 @@ namespace AldeTec.Misc
 
 		public PartitionGridEntry AddToGrid(ECSEntity entity, int layerMask, byte collisionLayer, AABB bounds)
 		{
-			PartitionGridEntity gridEntry = new PartitionGridEntity()
+			PartitionGridEntity gridEntity = new PartitionGridEntity()
 			{
 				entity = entity,
 				layerMask = layerMask,
@@ -91,7 +91,7 @@ namespace AldeTec.Misc
 				gridCellData = CreateGridCellAt(gridCell);
 				_cells[gridCell] = gridCellData;
 			}
-			gridCellData.entities.Add(gridEntry);
+			gridCellData.entities.Add(gridEntity);
 
 			PartitionGridEntry newGridEntry = default;
 			newGridEntry.AddEntry(gridCell);
@@ -110,7 +110,7 @@ namespace AldeTec.Misc
 			gridCellData = GetGridCellAt(leftNeighborCell);
 			if (bounds.Intersects(gridCellData.bounds))
 			{
-				gridCellData.entities.Add(gridEntry);
+				gridCellData.entities.Add(gridEntity);
 				newGridEntry.AddEntry(leftNeighborCell);
 				leftNeighbor = true;
 			}
@@ -119,7 +119,7 @@ namespace AldeTec.Misc
 				gridCellData = GetGridCellAt(rightNeighborCell);
 				if (bounds.Intersects(gridCellData.bounds))
 				{
-					gridCellData.entities.Add(gridEntry);
+					gridCellData.entities.Add(gridEntity);
 					newGridEntry.AddEntry(rightNeighborCell);
 					rightNeighbor = true;
 				}
@@ -129,7 +129,7 @@ namespace AldeTec.Misc
 			gridCellData = GetGridCellAt(bottomNeighborCell);
 			if (bounds.Intersects(gridCellData.bounds))
 			{
-				gridCellData.entities.Add(gridEntry);
+				gridCellData.entities.Add(gridEntity);
 				newGridEntry.AddEntry(bottomNeighborCell);
 				bottomNeighbor = true;
 			}
@@ -138,7 +138,7 @@ namespace AldeTec.Misc
 				gridCellData = GetGridCellAt(topNeighborCell);
 				if (bounds.Intersects(gridCellData.bounds))
 				{
-					gridCellData.entities.Add(gridEntry);
+					gridCellData.entities.Add(gridEntity);
 					newGridEntry.AddEntry(topNeighborCell);
 					topNeighbor = true;
 				}
@@ -151,14 +151,14 @@ namespace AldeTec.Misc
 				{
 					var leftBottomCell = new int2(gridCell.x - 1, gridCell.y - 1);
 					gridCellData = GetGridCellAt(leftBottomCell);
-					gridCellData.entities.Add(gridEntry);
+					gridCellData.entities.Add(gridEntity);
 					newGridEntry.AddEntry(leftBottomCell);
 				}
 				else if (topNeighbor)
 				{
 					var leftTopCell = new int2(gridCell.x - 1, gridCell.y + 1);
 					gridCellData = GetGridCellAt(leftTopCell);
-					gridCellData.entities.Add(gridEntry);
+					gridCellData.entities.Add(gridEntity);
 					newGridEntry.AddEntry(leftTopCell);
 				}
 			}
@@ -168,14 +168,14 @@ namespace AldeTec.Misc
 				{
 					var rightBottomCell = new int2(gridCell.x + 1, gridCell.y - 1);
 					gridCellData = GetGridCellAt(rightBottomCell);
-					gridCellData.entities.Add(gridEntry);
+					gridCellData.entities.Add(gridEntity);
 					newGridEntry.AddEntry(rightBottomCell);
 				}
 				else if (topNeighbor)
 				{
 					var rightTopCell = new int2(gridCell.x + 1, gridCell.y + 1);
 					gridCellData = GetGridCellAt(rightTopCell);
-					gridCellData.entities.Add(gridEntry);
+					gridCellData.entities.Add(gridEntity);
 					newGridEntry.AddEntry(rightTopCell);
 				}
 			}
