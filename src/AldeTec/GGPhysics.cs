@@ -145,7 +145,7 @@ namespace AldeTec
         /// </summary>
         /// <seealso cref="RayCastUtil.RayCast"/>
         public static RayCastHit RayCast(float2 origin, float2 direction, float distance,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.RayCast(origin, direction, distance, layerMask);
 		}
@@ -154,7 +154,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.RayCastAll"/>
 		public static NativeList<RayCastHit> RayCastAll(float2 origin, float2 direction, float distance, Allocator allocator,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.RayCastAll(origin, direction, distance, allocator, layerMask);
 		}
@@ -162,7 +162,7 @@ namespace AldeTec
 		/// Performs an overlap point operation.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapPoint"/>
-		public static PhysicsEntity OverlapPoint(float2 point, int layerMask = -5)
+		public static PhysicsEntity OverlapPoint(float2 point, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.OverlapPoint(point, layerMask);
 		}
@@ -171,7 +171,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapPointAll"/>
 		public static NativeList<PhysicsEntity> OverlapPointAll(float2 point, Allocator allocator,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.OverlapPointAll(point, allocator, layerMask);
 		}
@@ -179,7 +179,7 @@ namespace AldeTec
 		/// Performs an overlap circle operation.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapCircle"/>
-		public static PhysicsEntity OverlapCircle(float2 center, float radius, int layerMask = -5)
+		public static PhysicsEntity OverlapCircle(float2 center, float radius, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.OverlapCircle(center, radius, layerMask);
 		}
@@ -188,7 +188,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapCircleAll"/>
 		public static NativeList<PhysicsEntity> OverlapCircleAll(float2 center, float radius, Allocator allocator,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.OverlapCircleAll(center, radius, allocator, layerMask);
 		}
@@ -196,7 +196,7 @@ namespace AldeTec
 		/// Performs an overlap box operation.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapBox"/>
-		public static PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees, int layerMask = -5)
+		public static PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.OverlapBox(center, size, angleDegrees, layerMask);
 		}
@@ -205,7 +205,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapBoxAll"/>
 		public static NativeList<PhysicsEntity> OverlapBoxAll(float2 center, float2 size, float angleDegrees,
-			Allocator allocator, int layerMask = -5)
+			Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.OverlapBoxAll(center, size, angleDegrees, allocator, layerMask);
 		}
@@ -213,7 +213,7 @@ namespace AldeTec
 		/// Performs a circle cast operation.
 		/// The origin of the ray is referring to the center of the circle.
 		/// </summary>
-		public static RayCastHit CircleCast(float2 origin, float2 direction, float radius, float distance, int layerMask = -5)
+		public static RayCastHit CircleCast(float2 origin, float2 direction, float radius, float distance, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.CircleCast(origin, direction, radius, distance, layerMask);
 		}
@@ -222,7 +222,7 @@ namespace AldeTec
 		/// The origin of the ray is referring to the center of the circle.
 		/// </summary>
 		public static NativeList<RayCastHit> CircleCastAll(float2 origin, float2 direction, float radius, float distance,
-			Allocator allocator, int layerMask = -5)
+			Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return world.rayCaster.CircleCastAll(origin, direction, radius, distance, allocator, layerMask);
 		}

@@ -224,32 +224,32 @@ namespace AldeTec{
 			return tileMap.HasCollision(cell, layerMask);
 		}
 
-		public RayCastHit RayCast(float2 origin, float2 direction, float distance, int layerMask = -5){
+		public RayCastHit RayCast(float2 origin, float2 direction, float distance, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.RayCast(new BufferQuery(this), grid, origin, direction, distance, layerMask);
 		}
-		public NativeList<RayCastHit> RayCastAll(float2 origin, float2 direction, float distance, Allocator allocator, int layerMask = -5){
+		public NativeList<RayCastHit> RayCastAll(float2 origin, float2 direction, float distance, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.RayCastAll(new BufferQuery(this), grid, origin, direction, distance, allocator, layerMask);
 		}
-		public RayCastHit CircleCast(float2 origin, float radius, float2 direction, float distance, int layerMask = -5){
+		public RayCastHit CircleCast(float2 origin, float radius, float2 direction, float distance, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.CircleCast(new BufferQuery(this), grid, origin, radius, direction, distance, layerMask);
 		}
-		public NativeList<RayCastHit> CircleCastAll(float2 origin, float radius, float2 direction, float distance, Allocator allocator, int layerMask = -5){
+		public NativeList<RayCastHit> CircleCastAll(float2 origin, float radius, float2 direction, float distance, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.CircleCastAll(new BufferQuery(this), grid, origin, radius, direction, distance, allocator, layerMask);
 		}
 
-		public PhysicsEntity OverlapPoint(float2 point, int layerMask = -5){
+		public PhysicsEntity OverlapPoint(float2 point, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.OverlapPoint(new BufferQuery(this), grid, point, layerMask);
 		}
-		public NativeList<PhysicsEntity> OverlapPointAll(float2 point, Allocator allocator, int layerMask = -5){
+		public NativeList<PhysicsEntity> OverlapPointAll(float2 point, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.OverlapPointAll(new BufferQuery(this), grid, point, allocator, layerMask);
 		}
-		public PhysicsEntity OverlapCircle(float2 position, float radius, int layerMask = -5){
+		public PhysicsEntity OverlapCircle(float2 position, float radius, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.OverlapCircle(new BufferQuery(this), grid, position, radius, layerMask);
 		}
-		public NativeList<PhysicsEntity> OverlapCircleAll(float2 position, float radius, Allocator allocator, int layerMask = -5){
+		public NativeList<PhysicsEntity> OverlapCircleAll(float2 position, float radius, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.OverlapCircleAll(new BufferQuery(this), grid, position, radius, allocator, layerMask);
 		}
-		public PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees, int layerMask = -5){
+		public PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK){
 			return RayCastUtil.OverlapBox(new BufferQuery(this), grid, center, size, angleDegrees, layerMask);
 		}
 		public NativeList<PhysicsEntity> OverlapBoxAll(
@@ -257,7 +257,7 @@ namespace AldeTec{
 			float2 size, 
 			float angleDegrees, 
 			Allocator allocator, 
-			int layerMask = -5
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK
 		){
 			return RayCastUtil.OverlapBoxAll(new BufferQuery(this), grid, center, size, angleDegrees, allocator, layerMask);
 		}

@@ -222,7 +222,7 @@ namespace AldeTec
 			if (transaction.TryGetComponent<ColliderComp>(entity.ecsEntity, out collisionComp))
 			{
 				// Set collisionComp.
-				collisionComp.id = 1; // Update Id if per runtime collider manipulation is necessary.
+				collisionComp.id = PhysicsWorld.COLLIDER_ID; // Update Id if per runtime collider manipulation is necessary.
 				collisionComp.layer = desc.collisionData.layer;
 				collisionComp.rotation = desc.collisionData.rotation;
 				collisionComp.size = desc.collisionData.size;
@@ -255,7 +255,7 @@ namespace AldeTec
 					ColliderData triggerData = desc.triggerDatas[i];
 
 					ColliderComp triggerComp = new ColliderComp();
-					triggerComp.id = (uint)i + 2; // Update Id if per runtime collider manipulation is necessary.
+					triggerComp.id = (uint)i + PhysicsWorld.START_TRIGGER_ID; // Update Id if per runtime collider manipulation is necessary.
 					triggerComp.layer = triggerData.layer;
 					triggerComp.rotation = triggerData.rotation;
 					triggerComp.size = triggerData.size;
@@ -399,7 +399,7 @@ namespace AldeTec
 		{
 			bounds = new bounds(position, float2.zero);
 			layerMask = 0;
-			layer = 255;
+			layer = PhysGlobal.NO_LAYER;
 
 			// Calculate collisionComp and common layer.
 			ColliderComp collider;
@@ -492,7 +492,7 @@ namespace AldeTec
 		/// Queues a ray cast query.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.RayCast"/>
-		public RayCastHit RayCast(float2 origin, float2 direction, float distance, int layerMask = -5)
+		public RayCastHit RayCast(float2 origin, float2 direction, float distance, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.RayCast<BufferQuery>(new BufferQuery(this),
 				grid, origin, direction, distance, layerMask);
@@ -502,7 +502,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.RayCastAll"/>
 		public NativeList<RayCastHit> RayCastAll(float2 origin, float2 direction, float distance, Allocator allocator,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.RayCastAll<BufferQuery>(new BufferQuery(this),
 				grid, origin, direction, distance, allocator, layerMask);
@@ -511,7 +511,7 @@ namespace AldeTec
 		/// Queues an overlap point query.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapPoint"/>
-		public PhysicsEntity OverlapPoint(float2 point, int layerMask = -5)
+		public PhysicsEntity OverlapPoint(float2 point, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.OverlapPoint<BufferQuery>(new BufferQuery(this),
 				grid, point, layerMask);
@@ -520,7 +520,7 @@ namespace AldeTec
 		/// Queues an overlap point all query.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapPointAll"/>
-		public NativeList<PhysicsEntity> OverlapPointAll(float2 point, Allocator allocator, int layerMask = -5)
+		public NativeList<PhysicsEntity> OverlapPointAll(float2 point, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.OverlapPointAll<BufferQuery>(new BufferQuery(this),
 				grid, point, allocator, layerMask);
@@ -529,7 +529,7 @@ namespace AldeTec
 		/// Queues an overlap circle query.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapCircle"/>
-		public PhysicsEntity OverlapCircle(float2 position, float radius, int layerMask = -5)
+		public PhysicsEntity OverlapCircle(float2 position, float radius, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.OverlapCircle<BufferQuery>(new BufferQuery(this),
 				grid, position, radius, layerMask);
@@ -539,7 +539,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapCircleAll"/>
 		public NativeList<PhysicsEntity> OverlapCircleAll(float2 position, float radius, Allocator allocator,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.OverlapCircleAll<BufferQuery>(new BufferQuery(this),
 				grid, position, radius, allocator, layerMask);
@@ -548,7 +548,7 @@ namespace AldeTec
 		/// Queues an overlap box query.
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapBox"/>
-		public PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees, int layerMask = -5)
+		public PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.OverlapBox<BufferQuery>(new BufferQuery(this),
 				grid, center, size, angleDegrees, layerMask);
@@ -558,7 +558,7 @@ namespace AldeTec
 		/// </summary>
 		/// <seealso cref="RayCastUtil.OverlapBoxAll"/>
 		public NativeList<PhysicsEntity> OverlapBoxAll(float2 center, float2 size, float angleDegrees, Allocator allocator,
-			int layerMask = -5)
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK)
 		{
 			return RayCastUtil.OverlapBoxAll<BufferQuery>(new BufferQuery(this),
 				grid, center, size, angleDegrees, allocator, layerMask);

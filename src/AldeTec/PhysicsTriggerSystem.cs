@@ -132,7 +132,7 @@ namespace AldeTec
                         bounds newBounds = new bounds(body.position, float2.zero);
                         
                         int gridMask = 0;
-                        byte gridLayer = 255;
+                        byte gridLayer = PhysGlobal.NO_LAYER;
                         
                         if (transaction.TryGetComponent(entity, out colliderComp))
                         {
@@ -302,7 +302,7 @@ namespace AldeTec
                 bounds combinedBounds = default;
                 
                 int gridMask = 0;
-                byte gridLayer = 255;
+                byte gridLayer = PhysGlobal.NO_LAYER;
                 bool hasCollision = false;
                 
                 RigidbodyComp body = transaction.GetComponent<RigidbodyComp>(entity);
@@ -327,7 +327,7 @@ namespace AldeTec
                     for (int i = 0, c = triggersComp.triggers.Count; i < c; i++)
                     {
                         ColliderComp col = triggersComp.triggers[i];
-                        if (i == 0 && gridLayer == 255)
+                        if (i == 0 && gridLayer == PhysGlobal.NO_LAYER)
                         {
                             combinedBounds = col.CalculateBounds(body.position);
                         }

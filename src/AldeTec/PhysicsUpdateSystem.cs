@@ -45,9 +45,9 @@ namespace AldeTec
             _settings = settings;
             _fixedDeltaTime = fixedDeltaTime;
             _collisionMap = new CollisionMap();
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < PhysGlobal.MAX_LAYERS; i++)
             {
-                _collisionMap.SetCollisionMask(i, -1);
+                _collisionMap.SetCollisionMask(i, PhysGlobal.ALL_LAYERS);
             }
         }
 
@@ -247,7 +247,7 @@ namespace AldeTec
                 for (int i = 0; i < num; i++)
                 {
                     var contact = entityContacts[i];
-                    if (contact.separation <= -0.015f)
+                    if (contact.separation <= PhysGlobal.AWAKE_SEPARATION)
                     {
                         if (transaction.HasComponent(contact.entity1, asleepCompId))
                         {
@@ -434,7 +434,7 @@ namespace AldeTec
 
 
                         grid.RemoveFromGrid(entity, entry.entry);
-                        entry.entry = grid.AddToGrid(entity, layerMask, 0xFF, bounds);
+                        entry.entry = grid.AddToGrid(entity, layerMask, PhysGlobal.NO_LAYER, bounds);
                         entries[i] = entry;
                     }
                 }

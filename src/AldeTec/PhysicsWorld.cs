@@ -706,7 +706,7 @@ namespace AldeTec
          // Set up collision first and then triggers
          if (collisionData.type != ColliderType.None)
          {
-            var collider = new ColliderComp { id = 1, type = collisionData.type, layer = collisionData.layer, size = collisionData.size, rotation = collisionData.rotation };
+            var collider = new ColliderComp { id = COLLIDER_ID, type = collisionData.type, layer = collisionData.layer, size = collisionData.size, rotation = collisionData.rotation };
             _physWorld.entityManager.SetComponent(ecsEntity, collider);
          }
 

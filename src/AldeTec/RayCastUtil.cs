@@ -11,7 +11,7 @@ using GGUtil.Containers;
 
 namespace AldeTec {
     internal static class RayCastUtil {
-        public static RayCastHit RayCast<T>(T query, PartitionGrid grid, float2 origin, float2 direction, float distance, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static RayCastHit RayCast<T>(T query, PartitionGrid grid, float2 origin, float2 direction, float distance, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             float2 target = origin + direction * distance;
 
             int2 targetCell = grid.ConvertPositionToCell(target);
@@ -35,7 +35,7 @@ namespace AldeTec {
             return RayCastHit.invalid;
         }
 
-        public static NativeList<RayCastHit> RayCastAll<T>(T query, PartitionGrid grid, float2 origin, float2 direction, float distance, Allocator allocator, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static NativeList<RayCastHit> RayCastAll<T>(T query, PartitionGrid grid, float2 origin, float2 direction, float distance, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             NativeList<RayCastHit> hits = new(allocator);
             NativeHashMap<ECSEntity, byte> entitiesSeen = new(128, Allocator.Temp);
 
@@ -61,7 +61,7 @@ namespace AldeTec {
             return hits;
         }
 
-        public static PhysicsEntity OverlapPoint<T>(T query, PartitionGrid grid, float2 point, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static PhysicsEntity OverlapPoint<T>(T query, PartitionGrid grid, float2 point, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             if (grid.TryGetEntitiesUnsafe(point, out UnsafeNativeList<PartitionGridEntity> entities)) {
                 int length = entities.Length;
                 for (int i = 0; i < length; i++) {
@@ -90,7 +90,7 @@ namespace AldeTec {
 
             return PhysicsEntity.invalid;
         }
-        public static NativeList<PhysicsEntity> OverlapPointAll<T>(T query, PartitionGrid grid, float2 point, Allocator allocator, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static NativeList<PhysicsEntity> OverlapPointAll<T>(T query, PartitionGrid grid, float2 point, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             NativeList<PhysicsEntity> hitEntities = new(allocator);
 
             if (grid.TryGetEntitiesUnsafe(point, out UnsafeNativeList<PartitionGridEntity> entities)) {
@@ -131,7 +131,7 @@ namespace AldeTec {
             return hitEntities;
         }
 
-        public static PhysicsEntity OverlapCircle<T>(T query, PartitionGrid grid, float2 position, float radius, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static PhysicsEntity OverlapCircle<T>(T query, PartitionGrid grid, float2 position, float radius, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             bounds area = new bounds(position, radius * 2f);
 
             int2 minCell = grid.ConvertPositionToCell(area.min);
@@ -150,7 +150,7 @@ namespace AldeTec {
 
             return PhysicsEntity.invalid;
         }
-        public static NativeList<PhysicsEntity> OverlapCircleAll<T>(T query, PartitionGrid grid, float2 position, float radius, Allocator allocator, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static NativeList<PhysicsEntity> OverlapCircleAll<T>(T query, PartitionGrid grid, float2 position, float radius, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             if (radius == 0f)
                 return OverlapPointAll(query, grid, position, allocator, layerMask);
 
@@ -176,10 +176,10 @@ namespace AldeTec {
             return hitEntities;
         }
 
-        public static PhysicsEntity OverlapBox<T>(T query, PartitionGrid grid, float2 center, float2 size, float angleDegrees, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static PhysicsEntity OverlapBox<T>(T query, PartitionGrid grid, float2 center, float2 size, float angleDegrees, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             return OverlapBox(query, grid, center, size, spinor.FromDegrees(-angleDegrees), layerMask);
         }
-        public static PhysicsEntity OverlapBox<T>(T query, PartitionGrid grid, float2 center, float2 size, spinor rotation, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static PhysicsEntity OverlapBox<T>(T query, PartitionGrid grid, float2 center, float2 size, spinor rotation, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             CornersNormals cornersNormals = MathUtil.GetBoxCornersAndNormals(center, size, rotation);
             bounds area = new bounds(center, float2.zero);
             area.Encapsulate(cornersNormals.corners.corner1);
@@ -203,10 +203,10 @@ namespace AldeTec {
 
             return PhysicsEntity.invalid;
         }
-        public static NativeList<PhysicsEntity> OverlapBoxAll<T>(T query, PartitionGrid grid, float2 center, float2 size, float angleDegrees, Allocator allocator, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static NativeList<PhysicsEntity> OverlapBoxAll<T>(T query, PartitionGrid grid, float2 center, float2 size, float angleDegrees, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             return OverlapBoxAll(query, grid, center, size, spinor.FromDegrees(-angleDegrees), allocator, layerMask);
         }
-        public static NativeList<PhysicsEntity> OverlapBoxAll<T>(T query, PartitionGrid grid, float2 center, float2 size, spinor rotation, Allocator allocator, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static NativeList<PhysicsEntity> OverlapBoxAll<T>(T query, PartitionGrid grid, float2 center, float2 size, spinor rotation, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             NativeList<PhysicsEntity> hitEntities = new(allocator);
             NativeHashMap<ECSEntity, byte> entitiesSeen = new(128, Allocator.Temp);
 
@@ -234,7 +234,7 @@ namespace AldeTec {
             return hitEntities;
         }
 
-        public static RayCastHit CircleCast<T>(T query, PartitionGrid grid, float2 origin, float radius, float2 direction, float distance, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static RayCastHit CircleCast<T>(T query, PartitionGrid grid, float2 origin, float radius, float2 direction, float distance, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             NativeList<RayCastHit> hits = CircleCastAll(query, grid, origin, radius, direction, distance, Allocator.Temp, layerMask);
             int length = hits.Length;
             RayCastHit closestHit = RayCastHit.invalid;
@@ -249,7 +249,7 @@ namespace AldeTec {
             hits.Dispose();
             return closestHit;
         }
-        public static NativeList<RayCastHit> CircleCastAll<T>(T query, PartitionGrid grid,float2 origin, float radius, float2 direction, float distance, Allocator allocator, int layerMask = -5) where T : struct, IRayCastQuery {
+        public static NativeList<RayCastHit> CircleCastAll<T>(T query, PartitionGrid grid,float2 origin, float radius, float2 direction, float distance, Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) where T : struct, IRayCastQuery {
             if (radius <= 0f) {
                 return RayCastAll(query, grid, origin, direction, distance, allocator, layerMask);
             }

@@ -38,7 +38,7 @@ namespace AldeTec {
 
 
 		public RayCastHit RayCast(float2 origin, float2 direction, float distance,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.RayCast(new EntityManagerQuery(_world.entityManager), _grid,
 				origin, direction, distance,
@@ -47,19 +47,19 @@ namespace AldeTec {
 
 		public NativeList<RayCastHit> RayCastAll(float2 origin, float2 direction, float distance,
 			Allocator allocator,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.RayCastAll(new EntityManagerQuery(_world.entityManager), _grid, origin, direction,
 				distance, allocator, layerMask);
 		}
 
-		public PhysicsEntity OverlapPoint(float2 point, int layerMask = -5) {
+		public PhysicsEntity OverlapPoint(float2 point, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.OverlapPoint(new EntityManagerQuery(_world.entityManager), _grid, point, layerMask);
 		}
 
 		public NativeList<PhysicsEntity> OverlapPointAll(float2 point, Allocator allocator,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.OverlapPointAll(new EntityManagerQuery(_world.entityManager), _grid, point, allocator,
 				layerMask
@@ -67,7 +67,7 @@ namespace AldeTec {
 		}
 
 		public PhysicsEntity OverlapCircle(float2 center, float radius,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.OverlapCircle(new EntityManagerQuery(_world.entityManager), _grid, center, radius,
 				layerMask
@@ -75,14 +75,14 @@ namespace AldeTec {
 		}
 
 		public NativeList<PhysicsEntity> OverlapCircleAll(float2 center, float radius, Allocator allocator,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.OverlapCircleAll(new EntityManagerQuery(_world.entityManager), _grid, center, radius,
 				allocator, layerMask);
 		}
 
 		public PhysicsEntity OverlapBox(float2 center, float2 size, float angleDegrees,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.OverlapBox(new EntityManagerQuery(_world.entityManager), _grid, center, size,
 				angleDegrees, layerMask
@@ -90,21 +90,21 @@ namespace AldeTec {
 		}
 
 		public NativeList<PhysicsEntity> OverlapBoxAll(float2 center, float2 size, float angleDegrees,
-			Allocator allocator, int layerMask = -5) {
+			Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.OverlapBoxAll(new EntityManagerQuery(_world.entityManager), _grid, center, size,
 				angleDegrees, allocator, layerMask);
 		}
 
 		public RayCastHit CircleCast(float2 origin, float2 direction, float radius, float distance,
-			int layerMask = -5) {
+			int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.CircleCast(new EntityManagerQuery(_world.entityManager), _grid, origin, radius,
 				direction, distance, layerMask);
 		}
 
 		public NativeList<RayCastHit> CircleCastAll(float2 origin, float2 direction, float radius, float distance,
-			Allocator allocator, int layerMask = -5) {
+			Allocator allocator, int layerMask = PhysGlobal.DEFAULT_RAYCAST_MASK) {
 			_world.entityManager.CompleteAllJobsChecked();
 			return RayCastUtil.CircleCastAll(new EntityManagerQuery(_world.entityManager), _grid, origin, radius,
 				direction, distance, allocator, layerMask);

@@ -64,7 +64,7 @@ namespace AldeTec
                 for (int i = 0; i < c; i++)
                 {
                     EntityContact contact = entityContacts[i];
-                    if (contact.separation < -0.015f)
+                    if (contact.separation < PhysGlobal.AWAKE_SEPARATION)
                     {
                         if (sleepableComp.HasComponent(contact.entity1))
                         {
@@ -86,7 +86,7 @@ namespace AldeTec
                 for (int i = 0; i < c; i++)
                 {
                     TileMapContact contact = tileMapContacts[i];
-                    if (contact.separation < -0.015f)
+                    if (contact.separation < PhysGlobal.AWAKE_SEPARATION)
                     {
                         if (sleepableComp.HasComponent(contact.entity))
                         {

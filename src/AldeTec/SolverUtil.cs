@@ -196,7 +196,7 @@ namespace AldeTec
             for (int i = 0; i < num; i++)
             {
                 var contact = entityContacts[i];
-                var correction = math.clamp(BAUMGARTE_ENTITY * (contact.separation + 0.005f),
+                var correction = math.clamp(BAUMGARTE_ENTITY * (contact.separation + PhysGlobal.LINEAR_SLOP),
                     -MAX_LINEAR_CORRECTION, 0);
                 var body1 = bodyGetterSetter.GetRigidbody(contact.entity1);
                 var body2 = bodyGetterSetter.GetRigidbody(contact.entity2);
@@ -217,7 +217,7 @@ namespace AldeTec
             for (int i = 0; i < num; i++)
             {
                 var contact = tileMapContacts[i];
-                var correction = math.clamp(BAUMGARTE_TILE * (contact.separation + 0.005f),
+                var correction = math.clamp(BAUMGARTE_TILE * (contact.separation + PhysGlobal.LINEAR_SLOP),
                     -MAX_LINEAR_CORRECTION, 0);
                 var body = bodyGetterSetter.GetRigidbody(contact.entity);
                 var invMass = body.invMass;

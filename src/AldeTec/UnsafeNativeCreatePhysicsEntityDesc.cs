@@ -72,7 +72,7 @@ namespace AldeTec {
             if (hasCollisionData) {
                 desc.archetypeDesc.Add<ColliderComp>();
                 desc.SetComponentData(new ColliderComp() {
-                    id = 1u,
+                    id = PhysicsWorld.COLLIDER_ID,
                     type = physDesc.collisionData.type,
                     layer = physDesc.collisionData.layer,
                     rotation = physDesc.collisionData.rotation,
@@ -86,7 +86,7 @@ namespace AldeTec {
                 desc.archetypeDesc.Add<TriggersComp>();
                 var triggersComp = new TriggersComp();
                 for (int i = 0; i < triggerCount; ++i) {
-                    var triggerId = (uint)(2 + i);
+                    var triggerId = PhysicsWorld.START_TRIGGER_ID + (uint)i;
                     var triggerData = physDesc.triggerDatas[i];
                     var trigger = new ColliderComp();
                     trigger.id = triggerId;
