@@ -73,7 +73,7 @@ namespace AldeTec {
 				for (int y = min.y; y <= max.y; y++) {
 					var cell = new int2(x, y);
 					var collisionMask = collisionMap.GetCollisionMask(col.layer);
-					if (map.HasCollision(cell, collisionMap.GetCollisionMask(col.layer)))
+					if (map.HasCollision(cell, collisionMask))
 						contacts.AddContact(new TileMapContact {
 							index = index,
 							cell = cell,

@@ -21,9 +21,7 @@ namespace AldeTec.Unity
 
         public override ColliderData GetColliderData()
         {
-            var s = (float2)size;
-            
-            return new ColliderData(ColliderType.Box, (byte)gameObject.layer, s, rotation);
+            return new ColliderData(ColliderType.Box, (byte)gameObject.layer, size, rotation);
         }
 
         internal override void SetColliderData(ColliderData colliderData, bool isTrigger)

@@ -16,9 +16,7 @@ namespace AldeTec.Unity
 
         public override ColliderData GetColliderData()
         {
-            var s = radius * 2f;
-            
-            return new ColliderData(ColliderType.Circle, (byte)gameObject.layer, s, rotation);
+            return new ColliderData(ColliderType.Circle, (byte)gameObject.layer, radius * 2f, rotation);
         }
 
         internal override void SetColliderData(ColliderData colliderData, bool isTrigger)

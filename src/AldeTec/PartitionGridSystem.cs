@@ -77,8 +77,7 @@ namespace AldeTec {
 
 						var gridComp = this.gridComp.GetComponent(item.entity);
 						grid.RemoveFromGrid(item.entity, gridComp.entry);
-						var gridEntry = grid.AddToGrid(item.entity, layerMask, layer, bounds);
-						gridComp.entry = gridEntry;
+						gridComp.entry = grid.AddToGrid(item.entity, layerMask, layer, bounds);
 						this.gridComp.SetComponent(item.entity, gridComp, worldVersion);
 						break;
 					}

@@ -119,8 +119,7 @@ namespace AldeTec
                     case PhysicsBufferAction.SetForce:
                         if (transaction.TryGetComponent(entity, out kinematicComp))
                         {
-                            float2 force = trigger.vectorValue;
-                            kinematicComp.force = force;
+                            kinematicComp.force = trigger.vectorValue;
                             transaction.SetComponent(entity, kinematicComp);
                         }
                         break;
@@ -413,9 +412,8 @@ namespace AldeTec
                     case PhysicsBufferAction.SetForce:
                         if (kinematicComp.HasComponent(entity))
                         {
-                            float2 force = trigger.vectorValue;
                             var kinematic = kinematicComp.GetComponent(entity);
-                            kinematic.force = force;
+                            kinematic.force = trigger.vectorValue;
                             kinematicComp.SetComponent(entity, kinematic, worldVersion);
                         }
 

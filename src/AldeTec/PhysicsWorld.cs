@@ -386,7 +386,7 @@ namespace AldeTec
             else _flushBuffers = true;
          }
 
-         var buffer = new PhysicsCommandBuffer()
+         return new PhysicsCommandBuffer()
          {
             grid = _partitionGridSystem.GetExternalData(true),
             tileMap = _tileCollisionSystem.GetExternalData(true),
@@ -396,8 +396,6 @@ namespace AldeTec
             physTriggerBuffer = _triggerSystem.GetBuffer(),
             tileCollisionBuffer = _tileCollisionSystem.GetBuffer()
          };
-
-         return buffer;
       }
 
       public void UpdatePhysicsCommandBuffer(ref PhysicsCommandBuffer buffer, bool forPrediction)
@@ -464,7 +462,6 @@ namespace AldeTec
       public void UpdatePhysicsTransaction(ref PhysicsTransaction transaction)
       {
          transaction.transaction.UpdateVersion(_physWorld.entityManager.worldVersion);
-         return;
       }
 
       public JobHandle GetPhysicsCommandBufferDependency()
@@ -625,8 +622,7 @@ namespace AldeTec
          var ecsEntity = _physWorld.entityManager.CreateEntity(createDesc);
          createDesc.Dispose();
 
-         var entity = new PhysicsEntity(ecsEntity);
-         return entity;
+         return new PhysicsEntity(ecsEntity);
       }      
 
       public PhysicsEntity CreateEntity(PhysicsEntityDesc desc, float2 position)
@@ -697,8 +693,7 @@ namespace AldeTec
             }
          }
 
-         var entity = new PhysicsEntity(ecsEntity);
-         return entity;
+         return new PhysicsEntity(ecsEntity);
       }
 
       private void SetColliders(ECSEntity ecsEntity, ColliderData collisionData, ValueTypeList4<ColliderData> triggerDatas)
@@ -1562,14 +1557,12 @@ namespace AldeTec
 
       public DebugWorldState GetDebugWorldState()
       {
-         DebugWorldState state = new DebugWorldState()
+         return new DebugWorldState()
          {
             awakeEntities = _awakeQuery.CalculateEntityCount(),
             asleepEntities = _asleepQuery.CalculateEntityCount(),
             staticEntities = _staticQuery.CalculateEntityCount()
          };
-
-         return state;
       }
 
       #region TILE MAP STUFF

@@ -307,9 +307,7 @@ namespace AldeTec
                         bounds.Encapsulate(triggers.triggers[t].CalculateBounds(body.position));
                     }
                 }
-                var entry = grid.GetGridEntry(bounds);
-                
-                gridEntry.entry = entry;
+                gridEntry.entry = grid.GetGridEntry(bounds);
                 fromGridEntryComp.SetComponent(entity, gridEntry, worldVersion);
             }
             
