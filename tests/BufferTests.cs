@@ -1,5 +1,4 @@
-// Tests of the deferred buffers, the transaction, prediction and the after-step schedulers
-// (gaps.md section 5, jobs 12, 13, 14, 15, 18, 19).
+// Tests of the deferred buffers, the transaction, prediction and the after-step schedulers.
 using System;
 using AldeTec;
 using AldeTec.Collision;
@@ -33,7 +32,7 @@ namespace GGPhysics.Tests
                 isKinematic = kinematic, invMass = 1f, collisionData = Circle()
             }, Allocator.Persistent);
 
-        // ---- job 12: deferred command buffer ----
+        // ---- deferred command buffer ----
 
         [Fact]
         public void CommandBuffer_AppliesItsCommandsAtTheNextUpdate_NotBefore()
@@ -143,7 +142,7 @@ namespace GGPhysics.Tests
             Assert.Equal(new float2(5f, 0f), w.GetPosition(e));
         }
 
-        // ---- job 13: creation and destruction buffers ----
+        // ---- creation and destruction buffers ----
 
         [Fact]
         public void CreationAndDestructionBuffers_CreateIntoTheGridAndDestroy_AtTheNextUpdate()
@@ -205,7 +204,7 @@ namespace GGPhysics.Tests
             Assert.Equal(new float2(-7f, 0f), w.GetPosition(moved));
         }
 
-        // ---- job 14: transaction ----
+        // ---- transaction ----
 
         [Fact]
         public void Transaction_CreatesMovesAndDestroys_AtOnce()
@@ -294,7 +293,7 @@ namespace GGPhysics.Tests
             Assert.False(w.GetTileCollision(cell, 4));
         }
 
-        // ---- job 15: prediction and rollback ----
+        // ---- prediction and rollback ----
 
         [Fact]
         public void Prediction_MovesOnlyThePredictedEntity_AndRollbackRestoresItExactly()
@@ -385,7 +384,7 @@ namespace GGPhysics.Tests
             Assert.True(Predicted(new float2(8f, 5f), new float2(1.8f, 0f), new float2(10.6f, 5f), null).x < 10f);
         }
 
-        // ---- job 18: sync jobs ----
+        // ---- sync jobs ----
 
         struct SyncRecorder : IJobForPhysicsSync
         {
@@ -423,7 +422,7 @@ namespace GGPhysics.Tests
             job.positions.Dispose();
         }
 
-        // ---- job 19: contacts jobs ----
+        // ---- contacts jobs ----
 
         struct ContactRecorder : IJobForEntityPhysicsContacts, IJobForTileMapPhysicsContacts
         {

@@ -1,5 +1,5 @@
-// Tests of the narrow phase and the queries (gaps.md section 5, jobs 3, 4, 11; issue 8).
-// Expected values come from the geometry of the shapes and the contact conventions of gaps.md section 3.4.
+// Tests of the narrow phase and the queries.
+// Expected values come from the geometry of the shapes and the contact conventions of ContactCreator.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,7 +52,7 @@ namespace GGPhysics.Tests
             return items;
         }
 
-        // ---- job 3: entity-entity collision and response, every shape pair ----
+        // ---- entity-entity collision and response, every shape pair ----
 
         // Two bodies side by side overlapping by 0.2 are pushed apart along x, equally, whichever comes first.
         [Theory]
@@ -83,7 +83,7 @@ namespace GGPhysics.Tests
             Assert.Equal((0f, 0f), (pa.y, pb.y));
         }
 
-        // ---- job 4: tile-map collision on the rotated tile map, tile friction ----
+        // ---- tile-map collision on the rotated tile map, tile friction ----
 
         // Two bodies slide along the upper face of a row of tiles of the default -45 degree map, pressed on it:
         // both stay on the face; tile friction slows the one with friction and leaves the other at its speed.
@@ -116,7 +116,7 @@ namespace GGPhysics.Tests
             Assert.Equal(3f - 8 * MathF.Sqrt(0.5f) * 10f / 50f, math.dot(world.GetVelocity(bodies[1]), right), 4);
         }
 
-        // ---- job 11: ray casts, circle casts, overlaps ----
+        // ---- ray casts, circle casts, overlaps ----
 
         // A circle, a box and a capsule in a row along x: every query finds those in its way.
         [Fact]

@@ -1,4 +1,4 @@
-// Tests of saving, loading and checksums (gaps.md section 5, jobs 16 and 17), through PhysicsWorld as a game would.
+// Tests of saving, loading and checksums, through PhysicsWorld as a game would.
 using System;
 using System.Linq;
 using AldeTec;
@@ -43,7 +43,7 @@ namespace GGPhysics.Tests
 
         static void Step(PhysicsWorld w, int steps) { for (var i = 0; i < steps; i++) w.Update(); }
 
-        // ---- job 16: full state (Serialize / Deserialize) ----
+        // ---- full state (Serialize / Deserialize) ----
 
         // B holds a body of its own and a pending command: Deserialize drops both, then B steps exactly like A.
         [Fact]
@@ -92,7 +92,7 @@ namespace GGPhysics.Tests
             Assert.Equal(once, Run());
         }
 
-        // ---- job 16: the save/load manager loads the saved bodies into another world as new entities ----
+        // ---- the save/load manager loads the saved bodies into another world as new entities ----
 
         [Fact]
         public void SaveLoadManager_LoadsBodiesAsNewEntities_ThatCollideAndAreHit()
@@ -148,7 +148,7 @@ namespace GGPhysics.Tests
             Assert.True(w.IsEntityValid(toTile));
         }
 
-        // ---- job 17: checksums ----
+        // ---- checksums ----
 
         [Fact]
         public void Checksums_AgreeForTheSameCalls_AndTellAMovedBodyOrAChangedTile()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GGPhysics.Tests
 {
-    // Job 22: the MonoBehaviours driven as Unity drives them (Awake once, in AddComponent; SendMessage for FixedUpdate,
+    // The MonoBehaviours driven as Unity drives them (Awake once, in AddComponent; SendMessage for FixedUpdate,
     // OnValidate, OnDestroy).
     // GGPhysics holds one static world, and the stand-in one static scene: tests using either share this collection.
     [Collection("GGPhysics static world")]

@@ -1,4 +1,4 @@
-// Tests of the world and its bodies (gaps.md section 5, jobs 1, 2, 5, 6, 7, 8, 9, 10, 20, 21).
+// Tests of the world and its bodies.
 // Expected values come from the engine's rules as written (UpdateUtil, CollisionTileMap, PhysicsUpdateSystem).
 using System;
 using AldeTec;
@@ -39,7 +39,7 @@ namespace GGPhysics.Tests
             Assert.True(MathF.Abs(expected.x - actual.x) <= eps && MathF.Abs(expected.y - actual.y) <= eps,
                 $"expected {expected}, got {actual}");
 
-        // ---- job 1: world from settings, fixed step from framesPerSecond ----
+        // ---- world from settings, fixed step from framesPerSecond ----
 
         [Fact]
         public void World_FromSettings_StepsOneFrameOfFramesPerSecond()
@@ -57,7 +57,7 @@ namespace GGPhysics.Tests
             Near(new float2(1f + 2f / 25, 2f - 1f / 25), world.GetPosition(e));
         }
 
-        // ---- job 2: stepping (UpdateUtil.UpdateForce, then position += velocity * dt) ----
+        // ---- stepping (UpdateUtil.UpdateForce, then position += velocity * dt) ----
 
         [Theory]
         [InlineData(4f, 1.5f, 0f, -1f, 2f, 50f, -25f)] // force and drag, no speed limit
@@ -84,7 +84,7 @@ namespace GGPhysics.Tests
             Near(v * (1f / (1f + Dt * drag)), world.GetVelocity(e));
         }
 
-        // ---- job 5: tile data and coordinate helpers ----
+        // ---- tile data and coordinate helpers ----
 
         [Fact]
         public void TileMap_HoldsTilesPerLayer_AndMapsCoordinatesByTileSizeAndRotation()
@@ -121,7 +121,7 @@ namespace GGPhysics.Tests
             Near(Phys.WorldToLocal(new float2(2f, 0f)), map.worldToLocalRot * new float2(1f, 0f));
         }
 
-        // ---- job 6: layer rules, between two bodies and between a body and a tile ----
+        // ---- layer rules, between two bodies and between a body and a tile ----
 
         // A circle on layer 1 overlaps, by 0.2, a box on layer 2 or a tile on layer 3 of the same place:
         // where collision is allowed it is pushed out, where a rule stops it, it stays.
@@ -158,7 +158,7 @@ namespace GGPhysics.Tests
             else Assert.Equal(0.8f, x, 6);
         }
 
-        // ---- job 7: create and destroy entities ----
+        // ---- create and destroy entities ----
 
         [Fact]
         public void CreateAndDestroy_ThroughGGPhysics()
@@ -240,7 +240,7 @@ namespace GGPhysics.Tests
             Near(position + new float2(kinematic ? Dt / (1f + Dt * 2f) : 0f, 0f), world.GetPosition(e));
         }
 
-        // ---- job 8: colliders and triggers at run time ----
+        // ---- colliders and triggers at run time ----
 
         [Fact]
         public void CollidersAndTriggers_ChangedAtRunTime_AreWhereTheyAreSaidToBe()
@@ -285,7 +285,7 @@ namespace GGPhysics.Tests
             Assert.Throws<InvalidTriggerIdException>(() => world.RemoveTrigger(e, 9u));
         }
 
-        // ---- job 9: body state changes and queries ----
+        // ---- body state changes and queries ----
 
         [Fact]
         public void BodyState_SettersChangeHowTheBodySteps()
@@ -344,7 +344,7 @@ namespace GGPhysics.Tests
             Near(new float2(Dt, 0f), world.GetPosition(e));
         }
 
-        // ---- job 10: sleeping and waking ----
+        // ---- sleeping and waking ----
 
         [Theory]
         [InlineData("force")]
@@ -374,7 +374,7 @@ namespace GGPhysics.Tests
             Assert.Equal(0, world.GetDebugWorldState().asleepEntities);
         }
 
-        // ---- job 20: debug counts ----
+        // ---- debug counts ----
 
         [Fact]
         public void DebugWorldState_CountsAwakeAsleepAndStaticBodies()
@@ -390,7 +390,7 @@ namespace GGPhysics.Tests
             Assert.Equal((2, 3, 1), (d.awakeEntities, d.asleepEntities, d.staticEntities));
         }
 
-        // ---- job 21: clear and dispose ----
+        // ---- clear and dispose ----
 
         [Fact]
         public void Clear_LeavesAnEmptyWorldThatStillSteps_AndDisposeEndsIt()

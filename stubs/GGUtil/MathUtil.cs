@@ -171,7 +171,8 @@ namespace GGUtil.Math
 
         /// <summary>
         /// Separating-axis test of two rotated boxes (full sizes, local-to-world rotations, both passed the same way
-        /// as the one caller does, RayCastUtil.cs:896). normal points from A to B; separation as DoesAABBBoxOverlap.
+        /// as the one caller, RayCastUtil.OverlapBoxWithCollider, does). normal points from A to B; separation as
+        /// DoesAABBBoxOverlap.
         /// </summary>
         public static bool DoesBoxBoxOverlap(float2 centerA, float2 sizeA, spinor rotA, float2 centerB, float2 sizeB, spinor rotB, out float2 normal, out float separation)
         {
@@ -191,9 +192,8 @@ namespace GGUtil.Math
         /// <summary>
         /// Box against circle. CONVENTION: <paramref name="boxRotation"/> is the box's WORLD-TO-LOCAL rotation (the
         /// inverse of its orientation): the circle centre is taken into box space as
-        /// boxRotation * (circleCenter - boxCenter). Three of the four callers pass it so (RayCastUtil.cs:892, :908,
-        /// :911 pass rotation.inverse of a box whose rotation is local-to-world); RayCastUtil.cs:791 passed
-        /// col.rotation, which a run showed wrong for a rotated box, and now passes the inverse too.
+        /// boxRotation * (circleCenter - boxCenter). Its callers (RayCastUtil.OverlapBoxWithCollider and
+        /// OverlapCircleWithCollider) pass rotation.inverse of a box whose rotation is local-to-world.
         /// True when they overlap or touch.
         /// </summary>
         public static bool DoesBoxCircleOverlap(float2 boxCenter, float2 boxSize, spinor boxRotation, float2 circleCenter, float radius)
