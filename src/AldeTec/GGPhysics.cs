@@ -240,7 +240,7 @@ namespace AldeTec
 		}
         #endregion
 
-        #region Constants
+        #region Coordinates
 		public static int2 LocalToCell(float2 pos)
 		{
 			return world.LocalToCell(pos);
